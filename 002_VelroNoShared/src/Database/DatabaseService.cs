@@ -262,6 +262,22 @@ public class DatabaseService
             .ToList();
     }
 
+    /// <summary>
+    /// The patient's latest result of this test on an earlier visit, with that visit's date, for
+    /// the report's Previous column; none when there is no earlier one.
+    /// </summary>
+    public (string value, DateTime date)? GetPreviousResult(string patientName, int testId, int visitId)
+    {
+        using var db = CreateContext();
+        string trimmed = patientName.Trim();
+        var prev = db.Results.AsNoTracking()
+            .Where(r => r.TestId == testId && r.VisitId < visitId && r.Visit.Patient.Name == trimmed)
+            .OrderByDescending(r => r.VisitId)
+            .Select(r => new { r.ResultValue, r.Visit.VisitDate })
+            .FirstOrDefault();
+        return prev == null ? null : (prev.ResultValue, prev.VisitDate);
+    }
+
     public void UpdateResult(int resultId, string newValue, int isAbnormal)
     {
         using var db = CreateContext();

@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ZXing;
 using ZXing.Common;
+using Result = VelroNo.Shared.Models.Result;
 
 namespace VelroNo.Shared.Pdf
 {
