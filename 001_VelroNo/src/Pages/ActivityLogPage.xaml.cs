@@ -6,6 +6,14 @@ using VelroNo.Shared.Database;
 
 namespace VelroNo.Pages
 {
+    public partial class ActivityLogPage : Page
+    {
+        public ActivityLogPage()
+        {
+            InitializeComponent();
+        }
+    }
+
     /// <summary>
     /// One activity log entry shaped for a table row, with brushes for its background and text.
     /// </summary>
