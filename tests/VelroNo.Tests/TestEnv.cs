@@ -1,0 +1,30 @@
+using VelroNo.Shared.Database;
+using Xunit;
+
+// Every test shares the one app-data folder and the static state of the library: run them in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelroNo.Tests;
+
+/// <summary>
+/// Points HOME and XDG_CONFIG_HOME (where %APPDATA%, Desktop and Documents lie on Linux) at a fresh
+/// temporary folder before the library's first use, places a font with Arabic glyphs where the PDF
+/// services look for Arial, and prepares the database as the program does at start.
+/// </summary>
+public static class TestEnv
+{
+    private static readonly Lazy<string> Home = new(() =>
+    {
+        string home = Path.Combine(Path.GetTempPath(), "velrono-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        const string font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        if (File.Exists(font) && !File.Exists(@"C:\Windows\Fonts\arial.ttf"))
+            File.Copy(font, @"C:\Windows\Fonts\arial.ttf");
+        DbInitializer.Initialize();
+        return home;
+    });
+
+    public static string Init() => Home.Value;
+}
