@@ -8,7 +8,6 @@ using VelroNo.Pages;
 using VelroNo.Shared.Database;
 using VelroNo.Shared.Licensing;
 using VelroNo.Shared.Localization;
-using VelroNo.Shared.Printing;
 using VelroNo.Shared.Security;
 using VelroNo.Windows;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using VelroNo.Shared.Enums;
 using VelroNo.Shared.Lis;
 using VelroNo.Shared.Localization;
 
