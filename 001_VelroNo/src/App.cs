@@ -59,7 +59,7 @@ namespace VelroNo
                 // The range test depends on the numeric order of ActivationStatus. Reordering that
                 // enum changes which statuses force the activation window.
                 if (LicenseStatus == ActivationStatus.FirstRun ||
-                    (LicenseStatus >= ActivationStatus.NotActivated && LicenseStatus <= ActivationStatus.Tampered))
+                    (LicenseStatus >= ActivationStatus.TrialExpired && LicenseStatus <= ActivationStatus.Corrupt))
                 {
                     // نغلق السبلاش فقط عند عرض نافذة التفعيل (نافذة أساسية)
                     splash.Close();

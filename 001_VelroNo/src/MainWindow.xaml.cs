@@ -103,21 +103,21 @@ public partial class MainWindow : Window
         {
             // The when clauses match the licence type exactly; a fully activated state with any
             // other type falls to the default not-activated badge.
-            case ActivationStatus.FullyActivated when LicenseEngine.CurrentLicenseType == "MONTHLY":
+            case ActivationStatus.OK when LicenseEngine.CurrentLicenseType == "MONTHLY":
                 LicenseBadge.Background = new SolidColorBrush(Color.FromRgb(124, 232, 164));
                 LicenseBadgeText.Foreground = new SolidColorBrush(Color.FromRgb(14, 90, 42));
                 LicenseBadgeText.Text = "شهري";
                 TrialBar.Visibility = Visibility.Collapsed;
                 break;
 
-            case ActivationStatus.FullyActivated when LicenseEngine.CurrentLicenseType == "LIFETIME":
+            case ActivationStatus.OK when LicenseEngine.CurrentLicenseType == "LIFETIME":
                 LicenseBadge.Background = new SolidColorBrush(Color.FromRgb(39, 174, 96));
                 LicenseBadgeText.Foreground = new SolidColorBrush(Colors.White);
                 LicenseBadgeText.Text = "دائمي";
                 TrialBar.Visibility = Visibility.Collapsed;
                 break;
 
-            case ActivationStatus.SoftwareActivatedOnly:
+            case ActivationStatus.TrialActive:
                 LicenseBadge.Background = new SolidColorBrush(Color.FromRgb(241, 196, 15));
                 LicenseBadgeText.Foreground = new SolidColorBrush(Color.FromRgb(90, 70, 0));
                 LicenseBadgeText.Text = "تجريبي";

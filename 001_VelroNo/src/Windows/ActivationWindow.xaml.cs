@@ -20,7 +20,7 @@ public partial class ActivationWindow : Window
         SetupStatusMessage();
         // The trial button is offered only when no licence exists at all; expired or mismatched
         // licences must be activated with a code.
-        if (reason == ActivationStatus.NoLicense)
+        if (reason == ActivationStatus.FirstRun)
             BtnTrial.Visibility = Visibility.Visible;
         CodeBox.Focus();
     }
@@ -29,12 +29,12 @@ public partial class ActivationWindow : Window
     {
         var (msg, color) = _reason switch
         {
-            ActivationStatus.NoLicense          => ("مرحبا بك في VelroNo",                       Color.FromRgb(26, 106, 191)),
+            ActivationStatus.FirstRun           => ("مرحبا بك في VelroNo",                       Color.FromRgb(26, 106, 191)),
             ActivationStatus.TrialExpired       => ("انتهت فترة التجربة المجانية 7 ايام",          Color.FromRgb(230, 126, 34)),
-            ActivationStatus.SubscriptionExpired=> ("بدا شهر جديد يرجى تجديد الاشتراك",        Color.FromRgb(230, 126, 34)),
-            ActivationStatus.WrongHardware      => ("هذا الترخيص مرتبط بجهاز اخر",            Color.FromRgb(231, 76, 60)),
-            ActivationStatus.ClockRollback      => ("تم اكتشاف تغيير في تاريخ الجهاز",        Color.FromRgb(231, 76, 60)),
-            ActivationStatus.Tampered           => ("ملف الترخيص تالف - يرجى اعادة التفعيل",  Color.FromRgb(231, 76, 60)),
+            ActivationStatus.NewMonth           => ("بدا شهر جديد يرجى تجديد الاشتراك",        Color.FromRgb(230, 126, 34)),
+            ActivationStatus.WrongDevice        => ("هذا الترخيص مرتبط بجهاز اخر",            Color.FromRgb(231, 76, 60)),
+            ActivationStatus.ClockTamper        => ("تم اكتشاف تغيير في تاريخ الجهاز",        Color.FromRgb(231, 76, 60)),
+            ActivationStatus.Corrupt            => ("ملف الترخيص تالف - يرجى اعادة التفعيل",  Color.FromRgb(231, 76, 60)),
             _                                   => ("ترقية او تجديد الاشتراك",                 Color.FromRgb(26, 106, 191))
         };
         StatusText.Text = msg;
@@ -71,7 +71,7 @@ public partial class ActivationWindow : Window
         {
             // Activated is set before Close so OnClosing skips the exit prompt.
             Activated = true;
-            App.LicenseStatus = ActivationStatus.Activated;
+            App.LicenseStatus = ActivationStatus.OK;
             // Any type other than LIFETIME is reported as monthly.
             MessageBox.Show($"تم تفعيل البرنامج بنجاح\nنوع الاشتراك: {(type == "LIFETIME" ? "دائمي" : "شهري")}",
                 "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
