@@ -1,24 +1,31 @@
+using VelroNo.Shared.Database;
+using Xunit;
+
+// Every test shares the one app-data folder and the static state of the library: run them in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VelroNo.Tests;
 
 /// <summary>
-/// Points HOME and XDG_CONFIG_HOME at a fresh temporary folder once per test run, before the
-/// library first reads its paths. The config folder must exist, or ApplicationData comes back empty.
+/// Points HOME and XDG_CONFIG_HOME (where %APPDATA%, Desktop and Documents lie on Linux) at a fresh
+/// temporary folder before the library's first use, places a font with Arabic glyphs where the PDF
+/// services look for Arial, and prepares the database as the program does at start.
 /// </summary>
 public static class TestEnv
 {
-    private static readonly object _lock = new();
-    private static string? _dir;
-
-    public static string Init()
+    private static readonly Lazy<string> Home = new(() =>
     {
-        lock (_lock)
-        {
-            if (_dir is not null) return _dir;
-            var dir = Directory.CreateTempSubdirectory("velrono-tests-").FullName;
-            Environment.SetEnvironmentVariable("HOME", dir);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-                Directory.CreateDirectory(Path.Combine(dir, ".config")).FullName);
-            return _dir = dir;
-        }
-    }
+        string home = Path.Combine(Path.GetTempPath(), "velrono-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("HOME", home);
+        // The config folder must exist: ApplicationData comes back empty for a missing folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
+        const string font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        if (File.Exists(font) && !File.Exists(@"C:\Windows\Fonts\arial.ttf"))
+            File.Copy(font, @"C:\Windows\Fonts\arial.ttf");
+        DbInitializer.Initialize();
+        return home;
+    });
+
+    public static string Init() => Home.Value;
 }
