@@ -16,9 +16,11 @@ public static class TestEnv
     private static readonly Lazy<string> Home = new(() =>
     {
         string home = Path.Combine(Path.GetTempPath(), "velrono-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        // Desktop and Documents, too, come back empty while their folders are missing.
+        Directory.CreateDirectory(Path.Combine(home, "Desktop"));
+        Directory.CreateDirectory(Path.Combine(home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", home);
-        // The config folder must exist: ApplicationData comes back empty for a missing folder.
+        // The config folder must exist as well, or ApplicationData comes back empty.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
         const string font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
         if (File.Exists(font) && !File.Exists(@"C:\Windows\Fonts\arial.ttf"))
