@@ -72,7 +72,7 @@ public partial class InvoiceWindow : Window
         paid = 0;
         if (!TryAmount(DiscountBox.Text, out discount) || !TryAmount(PaidBox.Text, out paid))
         {
-            MessageBox.Show("ادخل مبلغاً صحيحاً في الخصم والمدفوع", "VelroNo",
+            MessageBox.Show(LocalizationManager.Get("InvInvalidAmount"), "VelroNo",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }
@@ -112,7 +112,6 @@ public partial class InvoiceWindow : Window
     private void ApplyLanguage()
     {
         FlowDirection = LocalizationManager.IsLTR ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
-        Title = LocalizationManager.Get("Invoice");
         PageLocalizationHelper.Apply(this);
     }
 }

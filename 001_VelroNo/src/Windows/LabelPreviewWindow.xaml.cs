@@ -45,7 +45,6 @@ public partial class LabelPreviewWindow : Window
     private void ApplyLanguage()
     {
         FlowDirection = LocalizationManager.IsLTR ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
-        Title = LocalizationManager.Get("PrintLabel");
         PageLocalizationHelper.Apply(this);
     }
 }

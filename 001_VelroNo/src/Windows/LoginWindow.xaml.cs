@@ -29,13 +29,13 @@ public partial class LoginWindow : Window
         // A failed try keeps the window open for another one.
         if (username.Length == 0 || password.Length == 0)
         {
-            MessageBox.Show("ادخل اسم المستخدم وكلمة المرور", "VelroNo",
+            MessageBox.Show(LocalizationManager.Get("LoginEmpty"), "VelroNo",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         if (!_users.Login(username, password))
         {
-            MessageBox.Show("اسم المستخدم أو كلمة المرور غير صحيحة", "VelroNo",
+            MessageBox.Show(LocalizationManager.Get("LoginWrong"), "VelroNo",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             PasswordBox.Clear();
             PasswordBox.Focus();
@@ -49,7 +49,6 @@ public partial class LoginWindow : Window
     private void ApplyLanguage()
     {
         FlowDirection = LocalizationManager.IsLTR ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
-        Title = LocalizationManager.Get("Login");
         PageLocalizationHelper.Apply(this);
     }
 }

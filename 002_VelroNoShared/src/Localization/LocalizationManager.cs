@@ -188,6 +188,29 @@ public static class LocalizationManager
         // -- النطاقات المرجعية --
         ["RngDefault"]      = ("الافتراضي", "Default"),
         ["RngCountSuffix"]  = (" نطاق", " ranges"),
+
+        // -- شاشة التحميل، تسجيل الدخول، الفاتورة، ليبل الأنابيب --
+        ["SplashTagline"]   = ("نظام إدارة المختبر", "Laboratory Management System"),
+        ["SplashDb"]        = ("جاري تجهيز قاعدة البيانات...", "Preparing the database..."),
+        ["SplashLicense"]   = ("جاري فحص الترخيص...", "Checking the license..."),
+        ["Login"]           = ("تسجيل الدخول", "Login"),
+        ["Username"]        = ("اسم المستخدم", "Username"),
+        ["Password"]        = ("كلمة المرور", "Password"),
+        ["LoginEmpty"]      = ("ادخل اسم المستخدم وكلمة المرور", "Enter the username and password"),
+        ["LoginWrong"]      = ("اسم المستخدم أو كلمة المرور غير صحيحة", "Wrong username or password"),
+        ["Invoice"]         = ("الفاتورة", "Invoice"),
+        ["InvPatient"]      = ("المريض", "Patient"),
+        ["InvVisitNo"]      = ("رقم الزيارة", "Visit No."),
+        ["InvTest"]         = ("التحليل", "Test"),
+        ["InvPrice"]        = ("السعر", "Price"),
+        ["InvSubtotal"]     = ("المجموع", "Subtotal"),
+        ["InvDiscount"]     = ("الخصم", "Discount"),
+        ["InvTotal"]        = ("الصافي", "Total"),
+        ["InvPaid"]         = ("المدفوع", "Paid"),
+        ["InvRemaining"]    = ("المتبقي", "Remaining"),
+        ["InvInvalidAmount"]= ("ادخل مبلغاً صحيحاً في الخصم والمدفوع", "Enter a valid amount for the discount and paid"),
+        ["LabelSize"]       = ("حجم الليبل", "Label Size"),
+        ["Print"]           = ("طباعة", "Print"),
     };
 
     // Reverse look-ups for Localize; where two entries share a text the first one wins.
