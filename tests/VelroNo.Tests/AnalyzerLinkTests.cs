@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using System.IO.Ports;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using VelroNo.Shared.Lis;
+using Xunit;
+
+namespace VelroNo.Tests;
+
+/// <summary>Analyzer messages arriving over each kind of link and queued as LisManager queues them.</summary>
+public class AnalyzerLinkTests
+{
+    private const string Hl7 =
+        "MSH|^~\\&|Analyzer|CBC-1|VelroNo||20261213101500||ORU^R01|1|P|2.3.1\r" +
+        "PID|1||P77||Kareem^Ali||19900101|M\r" +
+        "OBR|1|S-{0}||||20261213101500\r" +
+        "OBX|1|NM|WBC^WBC||12.5|10^9/L|4.0-10.0|H|||F\r" +
+        "OBX|2|NM|HGB^HGB||14.1|g/dL|13.5-17.5|N|||F\r";
+
+    public AnalyzerLinkTests() => TestEnv.Init();
+
+    private static readonly Action<Action> Invoke = a => a();
+
+    private static Task<Hl7Message> Received(ILisConnection link, string device)
+    {
+        var done = new TaskCompletionSource<Hl7Message>(TaskCreationOptions.RunContinuationsAsynchronously);
+        link.MessageReceived += msg => { PendingQueue.Add(msg, device); done.TrySetResult(msg); };
+        return done.Task;
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task TcpListenReceivesFramedMessageAndAcks()
+    {
+        int port = FreePort();
+        using var server = new LisServer { DeviceName = "Listen-CBC" };
+        var got = Received(server, "Listen-CBC");
+        server.Start(port, Invoke);
+
+        using var device = new TcpClient();
+        await device.ConnectAsync(IPAddress.Loopback, port);
+        var stream = device.GetStream();
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("\x0B" + string.Format(Hl7, "L1") + "\x1C\r"));
+
+        var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("S-L1", msg.SampleId);
+        Assert.Equal(2, msg.Results.Count);
+        var ack = new byte[512];
+        int n = await stream.ReadAsync(ack).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Contains("MSA|AA", Encoding.UTF8.GetString(ack, 0, n));
+
+        var queued = PendingQueue.GetAll().First(p => p.SampleId == "S-L1");
+        Assert.Equal("Ali Kareem", queued.PatientName);
+        Assert.Equal(1, queued.AbnormalCount);
+    }
+
+    [Fact]
+    public async Task TcpConnectFlushesUnframedMessageAfterIdlePause()
+    {
+        var device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        int port = ((IPEndPoint)device.LocalEndpoint).Port;
+        using var client = new LisClient { DeviceName = "Connect-CBC" };
+        var got = Received(client, "Connect-CBC");
+        client.Start("127.0.0.1", port, Invoke);
+
+        using var socket = await device.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        // No <VT>/<FS>: the message ends when the device stops sending.
+        await socket.GetStream().WriteAsync(Encoding.UTF8.GetBytes(string.Format(Hl7, "C1")));
+
+        var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("S-C1", msg.SampleId);
+        Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-C1" && p.DeviceName == "Connect-CBC");
+        device.Stop();
+    }
+
+    [Fact]
+    public async Task SerialLinkAnswersEnqAndEndsAstmMessageAtEot()
+    {
+        string dir = Directory.CreateTempSubdirectory("velrono-pty").FullName;
+        string lab = Path.Combine(dir, "lab"), analyzer = Path.Combine(dir, "analyzer");
+        using var socat = Process.Start(new ProcessStartInfo("socat",
+            $"pty,raw,echo=0,link={lab} pty,raw,echo=0,link={analyzer}") { RedirectStandardError = true })!;
+        try
+        {
+            for (int i = 0; i < 50 && !(File.Exists(lab) && File.Exists(analyzer)); i++) await Task.Delay(100);
+            // The port names are the /dev/pts devices behind socat's links.
+            lab = new FileInfo(lab).LinkTarget!; analyzer = new FileInfo(analyzer).LinkTarget!;
+
+            using var client = new LisSerialClient { DeviceName = "Serial-CBC" };
+            var got = Received(client, "Serial-CBC");
+            client.Start(lab, 9600, Invoke);
+            Assert.True(client.IsRunning, string.Join(" / ", LisTrace.GetAll().TakeLast(3).Select(e => e.Line)));
+
+            using var port = new SerialPort(analyzer, 9600) { ReadTimeout = 5000 };
+            port.Open();
+            port.Write([0x05], 0, 1);
+            Assert.Equal(0x06, port.ReadByte());
+            port.Write("H|\\^&|||XN-350\r\nP|1||P88||Hassan^Omar\r\nO|1|S-R1\r\nR|1|^^^WBC|3.1|10^9/L|4-10|L\r\n");
+            port.Write([0x04], 0, 1);
+
+            var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("S-R1", msg.SampleId);
+            Assert.Equal("3.1", msg.Results.Single().Value);
+            Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-R1");
+            client.Stop();
+        }
+        finally { socat.Kill(); }
+    }
+
+    [Fact]
+    public void QueueIsKeptOnDiskAcrossReload()
+    {
+        var msg = Hl7Parser.Parse(string.Format(Hl7, "K1"))!;
+        var kept = PendingQueue.Add(msg, "Reload-CBC");
+
+        // A fresh start: the in-memory list is gone and Load reads the file back.
+        var type = typeof(PendingQueue);
+        ((System.Collections.IList)type.GetField("_items", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+        type.GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        PendingQueue.Load();
+
+        var back = PendingQueue.GetAll().Single(p => p.Id == kept.Id);
+        Assert.Equal("S-K1", back.SampleId);
+        Assert.Equal(2, back.Results.Count);
+        PendingQueue.Remove(kept.Id);
+        Assert.DoesNotContain(PendingQueue.GetAll(), p => p.Id == kept.Id);
+    }
+}
