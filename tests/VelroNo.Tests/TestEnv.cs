@@ -18,7 +18,8 @@ public static class TestEnv
         string home = Path.Combine(Path.GetTempPath(), "velrono-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        // The config folder must exist: ApplicationData comes back empty for a missing folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, ".config")).FullName);
         const string font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
         if (File.Exists(font) && !File.Exists(@"C:\Windows\Fonts\arial.ttf"))
             File.Copy(font, @"C:\Windows\Fonts\arial.ttf");
