@@ -12,7 +12,13 @@ public class ArchiveAndUsersTests
 {
     private readonly DatabaseService _db = new();
 
-    public ArchiveAndUsersTests() => TestEnv.Init();
+    public ArchiveAndUsersTests()
+    {
+        TestEnv.Init();
+        // As at start: the default admin exists before any other user is added, so a later start
+        // check still finds it.
+        new UserService().EnsureDefaultAdmin();
+    }
 
     private (Patient patient, Visit visit, Result result, TestConfig test) BloodVisit(string name)
     {
