@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using VelroNo.Shared.Localization;
+using VelroNo.Helpers;
 
 namespace VelroNo.Pages
 {
@@ -7,6 +10,15 @@ namespace VelroNo.Pages
         public TutorialsPage()
         {
             InitializeComponent();
+            Loaded   += (_, __) => ApplyLanguage();
+            LocalizationManager.LanguageChanged += ApplyLanguage;
+            Unloaded += (_, __) => LocalizationManager.LanguageChanged -= ApplyLanguage;
+        }
+
+        private void ApplyLanguage()
+        {
+            FlowDirection = LocalizationManager.IsLTR ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
+            PageLocalizationHelper.Apply(this);
         }
     }
 }
