@@ -165,7 +165,7 @@ namespace VelroNo.Pages
         private void BtnDeleteVisit_Click(object sender, RoutedEventArgs e)
         {
             if (SelectedVisit is not { } v) { Warn("HistSelectVisit"); return; }
-            if (!Confirm(LocalizationManager.Get("HistConfirmDeleteVisit") + " " + v.Id)) return;
+            if (!Confirm(LocalizationManager.Get("HistConfirmDeleteVisit") + "\n" + LocalizationManager.Get("DashVisitNo") + ": " + v.Id)) return;
             try
             {
                 _db.DeleteVisit(v.Id);

@@ -91,7 +91,7 @@ namespace VelroNo.Pages
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             if (SelectedUser() is not { } u) return;
-            if (MessageBox.Show(LocalizationManager.Get("UsrConfirmDelete") + u.Username, "VelroNo",
+            if (MessageBox.Show(LocalizationManager.Get("UsrConfirmDelete") + "\n" + u.Username, "VelroNo",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             var r = _users.DeleteUser(u.Id);
             if (r.success)
