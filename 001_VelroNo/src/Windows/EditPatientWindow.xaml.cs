@@ -69,9 +69,9 @@ namespace VelroNo.Windows
             var name = FName.Text.Trim();
             if (name.Length == 0) { ShowMsg(LocalizationManager.Get("EPEnterName"), true); return; }
 
-            var unitItem = FAgeUnit.SelectedItem as System.Windows.Controls.ComboBoxItem;
-            // The stored unit is the item's shown text, as set by ApplyLanguage.
-            var unit = unitItem?.Content?.ToString() ?? "سنة";
+            // The stored unit is the Arabic text of the chosen item, whatever language the combo
+            // shows (ApplyLanguage relabels it for display only).
+            var unit = FAgeUnit.SelectedIndex switch { 1 => "شهر", 2 => "يوم", _ => "سنة" };
 
             // Limits are keyed by the Arabic unit text. Any other unit allows up to 150.
             int maxAge = unit switch { "يوم" => 400, "شهر" => 240, _ => 150 };
@@ -81,8 +81,7 @@ namespace VelroNo.Windows
                 ShowMsg(LocalizationManager.Get("EnterValidAge") + $" (0 - {maxAge} {unit})", true); return;
             }
 
-            var genderItem = FGender.SelectedItem as System.Windows.Controls.ComboBoxItem;
-            var gender = genderItem?.Content?.ToString() ?? "ذكر";
+            var gender = FGender.SelectedIndex == 1 ? "أنثى" : "ذكر";
             try
             {
                 _patient.Name    = name;
