@@ -470,6 +470,17 @@ public class DatabaseService
         return db.Visits.Count(v => v.VisitDate >= today && v.VisitDate < today.AddDays(1));
     }
 
+    // Today's visits with their patients, newest first, on the same local day as the count above.
+    public List<Visit> GetTodayVisits()
+    {
+        using var db = CreateContext();
+        var today = DateTime.Today;
+        return db.Visits.AsNoTracking().Include(v => v.Patient)
+            .Where(v => v.VisitDate >= today && v.VisitDate < today.AddDays(1))
+            .OrderByDescending(v => v.Id)
+            .ToList();
+    }
+
     public int GetMonthVisitsCount()
     {
         using var db = CreateContext();
