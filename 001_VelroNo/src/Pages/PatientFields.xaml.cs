@@ -82,7 +82,7 @@ namespace VelroNo.Pages
             if (!int.TryParse(PatientAge.Text.Trim(), out int age) || age < 0 || age > maxAge)
             {
                 string unitText = ((ComboBoxItem)PatientAgeUnit.SelectedItem).Content.ToString()!;
-                MessageBox.Show($"{LocalizationManager.Get("AnEnterAge")} (0 - {maxAge} {unitText})", "VelroNo",
+                MessageBox.Show($"{LocalizationManager.Get("EnterValidAge")} (0 - {maxAge} {unitText})", "VelroNo",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 PatientAge.Focus();
                 return null;
