@@ -54,6 +54,9 @@ public class StartupTests
         using (var ctx = new VelroNoDbContext())
             ctx.Database.ExecuteSqlRaw("DELETE FROM app_settings WHERE key = {0};", "migration_cbc_names_v1");
 
+        // The migration's own backup copy is stamped to the second and never overwritten: let the
+        // start-up run's second pass.
+        Thread.Sleep(1100);
         CbcNamesMigration.Run();
 
         var plt = db.GetAllTests().Single(t => t.Name == "PLT");
