@@ -113,7 +113,7 @@ namespace VelroNo.Pages
         private void BtnSave_Click(object sender, RoutedEventArgs e)
         {
             string name = DeviceNameBox.Text.Trim();
-            if (name.Length == 0) { Warn("DevNameRequired"); return; }
+            if (name.Length == 0) { Warn(LocalizationManager.Get("DevNameRequired")); return; }
 
             // An unchosen item or a number that does not parse keeps the driver's value.
             var d = _editing ?? new DeviceDriver();
@@ -142,14 +142,14 @@ namespace VelroNo.Pages
                 _db.LogAction(_editing == null ? ActionTypes.Add : ActionTypes.Edit, $"حفظ الجهاز {d.Device}");
                 LoadDevices();
                 ClearForm();
-                Info("DevSaved");
+                Info(LocalizationManager.Get("DevSaved"));
             }
             catch (Exception ex) { ShowError(ex); }
         }
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
-            if (_editing == null) { Warn("DevSelect"); return; }
+            if (_editing == null) { Warn(LocalizationManager.Get("DevSelect")); return; }
             if (MessageBox.Show(LocalizationManager.Get("DevConfirmDelete") + _editing.Device, "VelroNo",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
@@ -191,9 +191,9 @@ namespace VelroNo.Pages
         private void BtnMapUnknown_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as FrameworkElement)?.DataContext is not UnknownRow row) return;
-            if (string.IsNullOrEmpty(row.SelectedTest)) { Warn("DevSelectTest"); return; }
+            if (string.IsNullOrEmpty(row.SelectedTest)) { Warn(LocalizationManager.Get("DevSelectTest")); return; }
             var d = DeviceDriver.LoadAll().FirstOrDefault(x => x.Device == row.Device);
-            if (d == null) { Warn("DevDriverMissing"); return; }
+            if (d == null) { Warn(LocalizationManager.Get("DevDriverMissing")); return; }
             try
             {
                 d.Mapping[row.Code] = row.SelectedTest;
@@ -223,7 +223,7 @@ namespace VelroNo.Pages
             try
             {
                 File.WriteAllText(dlg.FileName, LisTrace.BuildReport(), Encoding.UTF8);
-                Info("DevTraceSaved");
+                Info(LocalizationManager.Get("DevTraceSaved"));
             }
             catch (Exception ex) { ShowError(ex); }
         }
@@ -237,11 +237,11 @@ namespace VelroNo.Pages
         private static int Num(TextBox box, int current)
             => int.TryParse(box.Text.Trim(), out int v) ? v : current;
 
-        private static void Info(string key)
-            => MessageBox.Show(LocalizationManager.Get(key), "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
+        private static void Info(string text)
+            => MessageBox.Show(text, "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
 
-        private static void Warn(string key)
-            => MessageBox.Show(LocalizationManager.Get(key), "VelroNo", MessageBoxButton.OK, MessageBoxImage.Warning);
+        private static void Warn(string text)
+            => MessageBox.Show(text, "VelroNo", MessageBoxButton.OK, MessageBoxImage.Warning);
 
         private static void ShowError(Exception ex)
             => MessageBox.Show(LocalizationManager.Get("Error") + ": " + ex.Message, "VelroNo",

@@ -100,7 +100,7 @@ namespace VelroNo.Pages
                 _db.SetSetting(SettingKeys.ShowCumulative,  CumulativeCheck.IsChecked == true ? "yes" : "no");
                 _db.SetSetting(SettingKeys.Currency,        CurrencyBox.Text.Trim());
                 _db.LogAction(ActionTypes.Edit, "تعديل إعدادات المختبر والطباعة");
-                Info("SetSaved");
+                Info(LocalizationManager.Get("SetSaved"));
             }
             catch (Exception ex) { ShowError(ex); }
         }
@@ -161,11 +161,11 @@ namespace VelroNo.Pages
         private TestConfig? ReadTestForm(int id)
         {
             string name = TestNameBox.Text.Trim();
-            if (name.Length == 0) { Warn("SetTestNameRequired"); return null; }
+            if (name.Length == 0) { Warn(LocalizationManager.Get("SetTestNameRequired")); return null; }
             if (!TryNum(TestMinBox.Text, out double min, true) || !TryNum(TestMaxBox.Text, out double max, true)
                 || !TryNum(PriceBox.Text, out double price, true))
             {
-                Warn("SetNotNumber");
+                Warn(LocalizationManager.Get("SetNotNumber"));
                 return null;
             }
             return new TestConfig
@@ -196,7 +196,7 @@ namespace VelroNo.Pages
 
         private void BtnEditTest_Click(object sender, RoutedEventArgs e)
         {
-            if (TestsGrid.SelectedItem is not TestConfig sel) { Warn("SetSelectTest"); return; }
+            if (TestsGrid.SelectedItem is not TestConfig sel) { Warn(LocalizationManager.Get("SetSelectTest")); return; }
             var t = ReadTestForm(sel.Id);
             if (t == null) return;
             try
@@ -210,7 +210,7 @@ namespace VelroNo.Pages
 
         private void BtnDeleteTest_Click(object sender, RoutedEventArgs e)
         {
-            if (TestsGrid.SelectedItem is not TestConfig sel) { Warn("SetSelectTest"); return; }
+            if (TestsGrid.SelectedItem is not TestConfig sel) { Warn(LocalizationManager.Get("SetSelectTest")); return; }
             if (!Confirm(LocalizationManager.Get("SetConfirmDeleteTest") + sel.Name)) return;
             try
             {
@@ -254,7 +254,7 @@ namespace VelroNo.Pages
             if (!int.TryParse(AgeFromBox.Text.Trim(), out int from) || !int.TryParse(AgeToBox.Text.Trim(), out int to)
                 || !TryNum(RangeMinBox.Text, out double min) || !TryNum(RangeMaxBox.Text, out double max))
             {
-                Warn("SetNotNumber");
+                Warn(LocalizationManager.Get("SetNotNumber"));
                 return null;
             }
             return new TestRange
@@ -270,7 +270,7 @@ namespace VelroNo.Pages
 
         private void BtnAddRange_Click(object sender, RoutedEventArgs e)
         {
-            if (RangeTestsList.SelectedItem is not RangeTestRow row) { Warn("SetSelectTest"); return; }
+            if (RangeTestsList.SelectedItem is not RangeTestRow row) { Warn(LocalizationManager.Get("SetSelectTest")); return; }
             var r = ReadRangeForm(0, row.Test.Id);
             if (r == null) return;
             try
@@ -284,7 +284,7 @@ namespace VelroNo.Pages
 
         private void BtnEditRange_Click(object sender, RoutedEventArgs e)
         {
-            if (RangesGrid.SelectedItem is not TestRange sel) { Warn("SetSelectRange"); return; }
+            if (RangesGrid.SelectedItem is not TestRange sel) { Warn(LocalizationManager.Get("SetSelectRange")); return; }
             var r = ReadRangeForm(sel.Id, sel.TestId);
             if (r == null) return;
             try
@@ -298,7 +298,7 @@ namespace VelroNo.Pages
 
         private void BtnDeleteRange_Click(object sender, RoutedEventArgs e)
         {
-            if (RangesGrid.SelectedItem is not TestRange sel) { Warn("SetSelectRange"); return; }
+            if (RangesGrid.SelectedItem is not TestRange sel) { Warn(LocalizationManager.Get("SetSelectRange")); return; }
             if (!Confirm(LocalizationManager.Get("SetConfirmDeleteRange"))) return;
             try
             {
@@ -318,11 +318,11 @@ namespace VelroNo.Pages
                 || double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
-        private static void Info(string key)
-            => MessageBox.Show(LocalizationManager.Get(key), "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
+        private static void Info(string text)
+            => MessageBox.Show(text, "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
 
-        private static void Warn(string key)
-            => MessageBox.Show(LocalizationManager.Get(key), "VelroNo", MessageBoxButton.OK, MessageBoxImage.Warning);
+        private static void Warn(string text)
+            => MessageBox.Show(text, "VelroNo", MessageBoxButton.OK, MessageBoxImage.Warning);
 
         private static bool Confirm(string text)
             => MessageBox.Show(text, "VelroNo", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
