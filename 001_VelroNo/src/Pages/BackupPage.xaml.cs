@@ -17,8 +17,8 @@ namespace VelroNo.Pages
         public BackupPage()
         {
             InitializeComponent();
-            LoadBackups();
-            Loaded   += (_, __) => ApplyLanguage();
+            // The list is read again each time the page is shown, so copies made meanwhile appear.
+            Loaded   += (_, __) => { LoadBackups(); ApplyLanguage(); };
             LocalizationManager.LanguageChanged += ApplyLanguage;
             Unloaded += (_, __) => LocalizationManager.LanguageChanged -= ApplyLanguage;
         }
