@@ -65,7 +65,7 @@ public class SettingsAndDevicesTests
         BackupService.RunDailyBackup();
         _db.SetSetting("restore_probe", "before");
         var backup = BackupService.BackupNow();
-        Assert.Equal(Path.GetFullPath(backup), BackupService.GetBackups()[0].FullName);
+        Assert.Equal(backup, BackupService.GetBackups()[0].FullName);
 
         _db.SetSetting("restore_probe", "after");
         BackupService.Restore(backup);
