@@ -84,8 +84,15 @@ public class AnalyzerLinkTests
         device.Stop();
     }
 
+    /// <summary>An ASTM E1381 frame: STX, frame number, text, ETX or ETB, checksum, CR LF.</summary>
+    private static string AstmFrame(int number, string text, bool last)
+    {
+        string body = (number % 8) + text + (last ? "\x03" : "\x17");
+        return "\x02" + body + (body.Sum(c => c) % 256).ToString("X2") + "\r\n";
+    }
+
     [Fact]
-    public async Task SerialLinkAnswersEnqAndEndsAstmMessageAtEot()
+    public async Task SerialLinkTakesFramedAstmTransmissionToQueue()
     {
         string dir = Directory.CreateTempSubdirectory("velrono-pty").FullName;
         string lab = Path.Combine(dir, "lab"), analyzer = Path.Combine(dir, "analyzer");
@@ -106,13 +113,28 @@ public class AnalyzerLinkTests
             port.Open();
             port.Write([0x05], 0, 1);
             Assert.Equal(0x06, port.ReadByte());
-            port.Write("H|\\^&|||XN-350\r\nP|1||P88||Hassan^Omar\r\nO|1|S-R1\r\nR|1|^^^WBC|3.1|10^9/L|4-10|L\r\n");
+            // The WBC record is split over an ETB frame and its ETX frame.
+            string[] frames =
+            [
+                AstmFrame(1, "H|\\^&|||XN-350\r", true),
+                AstmFrame(2, "P|1||P88||Hassan^Omar\r", true),
+                AstmFrame(3, "O|1|S-R1\r", true),
+                AstmFrame(4, "R|1|^^^WBC|3.", false),
+                AstmFrame(5, "1|10^9/L|4-10|L\r", true),
+                AstmFrame(6, "R|2|^^^HGB|11.2|g/dL|13.5-17.5|L\r", true),
+                AstmFrame(7, "L|1|N\r", true),
+            ];
+            foreach (var frame in frames)
+            {
+                port.Write(frame);
+                Assert.Equal(0x06, port.ReadByte());
+            }
             port.Write([0x04], 0, 1);
 
-            var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Equal("S-R1", msg.SampleId);
-            Assert.Equal("3.1", msg.Results.Single().Value);
-            Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-R1");
+            await got.WaitAsync(TimeSpan.FromSeconds(10));
+            var queued = PendingQueue.GetAll().First(p => p.SampleId == "S-R1");
+            Assert.Equal("Omar Hassan", queued.PatientName);
+            Assert.Equal(["WBC=3.1", "HGB=11.2"], queued.Results.Select(r => r.TestCode + "=" + r.Value));
             client.Stop();
         }
         finally { socat.Kill(); }

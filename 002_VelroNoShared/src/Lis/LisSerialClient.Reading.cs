@@ -6,17 +6,19 @@ namespace VelroNo.Shared.Lis;
 
 public partial class LisSerialClient
 {
-    private const byte Enq = 0x05, Ack = 0x06, Eot = 0x04, Lf = 0x0A;
+    private const byte Enq = 0x05, Ack = 0x06, Eot = 0x04, Lf = 0x0A, Stx = 0x02, Etx = 0x03, Etb = 0x17;
 
     /// <summary>
-    /// Reads the port until stopped: answers ENQ (and each ASTM frame's closing LF) with ACK, and
-    /// gathers the text until the message ends — EOT, an HL7 &lt;FS&gt;, or an idle pause of
-    /// IdleFlushMs on a buffer that already holds MSH and OBX.
+    /// Reads the port until stopped: answers ENQ and each ASTM frame with ACK, and gathers the text
+    /// until the message ends — EOT, an HL7 &lt;FS&gt;, or an idle pause of IdleFlushMs on a buffer that
+    /// already holds MSH and OBX. An ASTM frame (&lt;STX&gt; frame number, text, &lt;ETX&gt; or &lt;ETB&gt;,
+    /// checksum, CR LF) gives only its text, so a record split over ETB frames is joined again.
     /// </summary>
     private void ReadLoop(CancellationToken token)
     {
         var sb = new StringBuilder();
         var buffer = new byte[4096];
+        bool frameNumber = false, trailer = false;
         while (!token.IsCancellationRequested && _port?.IsOpen == true)
         {
             int n;
@@ -36,22 +38,28 @@ public partial class LisSerialClient
             for (int i = 0; i < n; i++)
             {
                 byte b = buffer[i];
-                if (b != Enq && b != Eot && b != Hl7Framing.EndBlock && b != Lf) continue;
-                sb.Append(Encoding.UTF8.GetString(buffer, start, i + 1 - start));
+                if (frameNumber || trailer)
+                {
+                    start = i + 1;
+                    if (frameNumber) frameNumber = false;
+                    else if (b == Lf) { trailer = false; SendAck(); }
+                    continue;
+                }
+                if (b != Stx && b != Etx && b != Etb && b != Enq && b != Eot && b != Hl7Framing.EndBlock) continue;
+                sb.Append(Encoding.UTF8.GetString(buffer, start, i - start));
                 start = i + 1;
-                if (b == Enq || b == Lf)
-                {
-                    if (b == Enq) sb.Length--;
-                    try { _port.Write(new[] { Ack }, 0, 1); } catch { }
-                }
-                else
-                {
-                    if (b == Eot) sb.Length--;
-                    if (sb.ToString().Trim().Length > 0) FlushMessage(sb);
-                    else sb.Clear();
-                }
+                if (b == Stx) frameNumber = true;
+                else if (b == Etx || b == Etb) trailer = true;
+                else if (b == Enq) SendAck();
+                else if (sb.ToString().Trim().Length > 0) FlushMessage(sb);
+                else sb.Clear();
             }
             sb.Append(Encoding.UTF8.GetString(buffer, start, n - start));
         }
+    }
+
+    private void SendAck()
+    {
+        try { _port?.Write(new[] { Ack }, 0, 1); } catch { }
     }
 }
