@@ -1,5 +1,7 @@
+using UglyToad.PdfPig;
 using VelroNo.Shared.Database;
 using VelroNo.Shared.Models;
+using VelroNo.Shared.Pdf;
 using Xunit;
 
 namespace VelroNo.Tests;
@@ -50,6 +52,24 @@ public class ArchiveAndUsersTests
         _db.DeleteResult(result.Id);
         Assert.Empty(_db.GetResultsByVisit(visit.Id));
         Assert.Empty(_db.GetPatientTests(patient.Id));
+    }
+
+    [Fact]
+    public void UrineFindingEditedInTheArchiveIsReadBackAndPrinted()
+    {
+        var patient = _db.GetOrCreatePatient("مريضة بول " + Guid.NewGuid().ToString("N")[..6], 40, "أنثى");
+        var visit = _db.AddVisit(patient.Id, VisitTypes.Urine);
+        _db.AddUrineResult(new UrineResult { VisitId = visit.Id });
+
+        // As the archive does: the row names the property, which is set on the stored finding.
+        var urine = _db.GetUrineResult(visit.Id)!;
+        urine.GetType().GetProperty(nameof(UrineResult.Bacteria))!.SetValue(urine, "Many rods");
+        _db.UpdateUrineResult(urine);
+
+        var back = _db.GetUrineResult(visit.Id)!;
+        Assert.Equal(("Many rods", "Yellow"), (back.Bacteria, back.Color));
+        using var pdf = PdfDocument.Open(new PdfService().PrintUrineReport(visit.Id, patient.Name, visit.VisitDate, 40, "أنثى", back));
+        Assert.Contains("Many rods", string.Concat(pdf.GetPages().Select(p => p.Text)));
     }
 
     [Fact]

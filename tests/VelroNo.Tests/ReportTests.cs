@@ -1,3 +1,4 @@
+using UglyToad.PdfPig;
 using VelroNo.Shared.Database;
 using VelroNo.Shared.Models;
 using VelroNo.Shared.Pdf;
@@ -79,10 +80,15 @@ public class ReportTests
         var items = new List<PdfService.InvoiceItem> { new() { Name = "CBC", Price = 10000 }, new() { Name = "TSH", Price = 15000 } };
         AssertPdf(_pdf.PrintInvoice(urineVisit.Id, patient.Name, DateTime.Now, items, 5000, 20000, "IQD"));
 
-        string label = _pdf.PrintTubeLabel(urineVisit.Id, patient.Name, DateTime.Now, 8, "ذكر", LabelSize.Size60x30, ["CBC", "TSH"], AgeUnits.Month);
-        AssertPdf(label);
-        // The barcode goes in as a PNG image.
-        Assert.Contains("/Image", File.ReadAllText(label));
+        // Each size holds the label, a line of test names and the barcode (a PNG image) on one page.
+        foreach (var size in Enum.GetValues<LabelSize>())
+        {
+            string label = _pdf.PrintTubeLabel(urineVisit.Id, patient.Name, DateTime.Now, 8, "ذكر", size, ["CBC", "TSH", "Vit D", "HbA1c", "Ferritin"], AgeUnits.Month);
+            AssertPdf(label);
+            Assert.Contains("/Image", File.ReadAllText(label));
+            using var pdf = PdfDocument.Open(label);
+            Assert.Equal(1, pdf.NumberOfPages);
+        }
     }
 
     [Fact]

@@ -83,7 +83,7 @@ namespace VelroNo.Pages
             }).ToList();
         }
 
-        // The urine and stool findings: one row per text field, named as in the report.
+        // The urine and stool findings: one row per text field, named by its property, which the edit sets.
         private static List<ArchiveResultRow> FieldRows(object? row) => row == null ? new() :
             row.GetType().GetProperties().Where(p => p.PropertyType == typeof(string))
                .Select(p => new ArchiveResultRow { Name = p.Name, Value = (string?)p.GetValue(row) ?? "" }).ToList();
@@ -255,6 +255,12 @@ namespace VelroNo.Pages
         // -- تعديل النتيجة ثم تقييمها من جديد كما في صفحة الدم --
         private void BtnEditResult_Click(object sender, RoutedEventArgs e)
         {
+            if (SelectedVisit is { VisitType: VisitTypes.Urine or VisitTypes.Stool } fv
+                && ResultsGrid.SelectedItem is ArchiveResultRow { Result: null } field)
+            {
+                EditFinding(fv, field);
+                return;
+            }
             if (SelectedVisit is not { } v || ResultsGrid.SelectedItem is not ArchiveResultRow { Result: { } r })
             {
                 Warn("HistSelectResult");
@@ -276,6 +282,24 @@ namespace VelroNo.Pages
                     $"تعديل نتيجة {test.Name} في الزيارة رقم {v.Id} للمريض {v.Patient.Name}: {r.ResultValue} ← {win.NewValue}");
                 LoadResults();
                 LoadTestHistory();
+            }
+            catch (Exception ex) { ShowError(ex); }
+        }
+
+        // -- تعديل حقل من نتيجة البول أو الخروج --
+        private void EditFinding(Visit v, ArchiveResultRow row)
+        {
+            var win = new EditResultWindow(row.Name, row.Value, string.Empty) { Owner = Application.Current.MainWindow };
+            if (win.ShowDialog() != true) return;
+            try
+            {
+                object? finding = v.VisitType == VisitTypes.Urine ? _db.GetUrineResult(v.Id) : _db.GetStoolResult(v.Id);
+                finding?.GetType().GetProperty(row.Name)?.SetValue(finding, win.NewValue);
+                if (finding is UrineResult u) _db.UpdateUrineResult(u);
+                else if (finding is StoolResult s) _db.UpdateStoolResult(s);
+                _db.LogAction(ActionTypes.Edit,
+                    $"تعديل نتيجة {row.Name} في الزيارة رقم {v.Id} للمريض {v.Patient.Name}: {row.Value} ← {win.NewValue}");
+                LoadResults();
             }
             catch (Exception ex) { ShowError(ex); }
         }

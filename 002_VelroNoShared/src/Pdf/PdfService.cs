@@ -710,8 +710,7 @@ namespace VelroNo.Shared.Pdf
             AddSectionHeader(t, "MICROSCOPIC EXAMINATION per HPF", bl);
             AddPairRow(t, "Pus Cells",       u.PusCells,  "RBCs",          u.RBCs);
             AddPairRow(t, "Epithelial Cells",u.EpCells,   "Casts",         u.Casts);
-            // Empty strings fill the second pair, so every row keeps exactly four cells.
-            AddPairRow(t, "Crystals",        u.Crystals,  string.Empty,    string.Empty);
+            AddPairRow(t, "Crystals",        u.Crystals,  "Bacteria",      u.Bacteria);
             AddPairRow(t, "Yeast Cells",     u.Yeast,     "Mucus Threads", u.Mucus);
 
             doc.Add(t);
@@ -871,7 +870,7 @@ namespace VelroNo.Shared.Pdf
 
             // Row 5: Barcode — يملأ العرض
             var barcodeImg = GenerateBarcodeImage(visitCode,
-                width: (int)(widthMm * 10f), height: (int)(heightMm * 3.2));
+                width: (int)(widthMm * 10f), height: (int)(heightMm * 3));
             // The true argument makes the image fit the cell width instead of keeping its pixel
             // size.
             var barcodeCell = new PdfPCell(barcodeImg, true)
