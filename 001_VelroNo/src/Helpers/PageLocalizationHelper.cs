@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -64,14 +65,22 @@ namespace VelroNo.Helpers
                         Walk(d, seen);
         }
 
+        // The Arabic text each element had when it was put into English, with the English it got.
+        private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, (string Ar, string En)>> Originals = new();
+
         // -- يستبدل النص فقط إذا كان نصاً ثابتاً غير مربوط ببيانات --
+        // Back in Arabic an element gets its own text again, not the first Arabic text that shares its English.
         private static void Translate(DependencyObject d, DependencyProperty property)
         {
             if (d.GetValue(property) is not string text || BindingOperations.IsDataBound(d, property))
                 return;
-            var localized = LocalizationManager.Localize(text);
-            if (localized != text)
-                d.SetValue(property, localized);
+            var originals = Originals.GetOrCreateValue(d);
+            var localized = !LocalizationManager.IsLTR && originals.TryGetValue(property, out var kept) && kept.En == text
+                ? kept.Ar
+                : LocalizationManager.Localize(text);
+            if (localized == text) return;
+            if (LocalizationManager.IsLTR) originals[property] = (text, localized);
+            d.SetValue(property, localized);
         }
     }
 }

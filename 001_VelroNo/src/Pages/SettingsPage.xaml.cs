@@ -29,8 +29,8 @@ namespace VelroNo.Pages
             InitializeComponent();
             LoadSettings();
             LoadTests();
-            Loaded   += (_, __) => ApplyLanguage();
-            LocalizationManager.LanguageChanged += ApplyLanguage;
+            // MainWindow keeps this page: the handler goes on each time it is shown, off when it is left.
+            Loaded   += (_, __) => { ApplyLanguage(); LocalizationManager.LanguageChanged += ApplyLanguage; };
             Unloaded += (_, __) => LocalizationManager.LanguageChanged -= ApplyLanguage;
         }
 
