@@ -17,7 +17,8 @@ public class AnalyzerLinkTests
         "PID|1||P77||Kareem^Ali||19900101|M\r" +
         "OBR|1|S-{0}||||20261213101500\r" +
         "OBX|1|NM|WBC^WBC||12.5|10^9/L|4.0-10.0|H|||F\r" +
-        "OBX|2|NM|HGB^HGB||14.1|g/dL|13.5-17.5|N|||F\r";
+        "OBX|2|NM|HGB^HGB||14.1|g/dL|13.5-17.5|N|||F\r" +
+        "OBX|3|ST|RBCM^RBC Morphology||Anisocytosis|||A|||F\r";
 
     public AnalyzerLinkTests() => TestEnv.Init();
 
@@ -54,13 +55,14 @@ public class AnalyzerLinkTests
 
         var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("S-L1", msg.SampleId);
-        Assert.Equal(2, msg.Results.Count);
+        Assert.Equal(3, msg.Results.Count);
         var ack = new byte[512];
         int n = await stream.ReadAsync(ack).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("MSA|AA", Encoding.UTF8.GetString(ack, 0, n));
 
         var queued = PendingQueue.GetAll().First(p => p.SampleId == "S-L1");
         Assert.Equal("Ali Kareem", queued.PatientName);
+        // Only H, HH, L and LL count, as on AutoResultWindow: the "A" flag does not.
         Assert.Equal(1, queued.AbnormalCount);
     }
 
@@ -154,7 +156,7 @@ public class AnalyzerLinkTests
 
         var back = PendingQueue.GetAll().Single(p => p.Id == kept.Id);
         Assert.Equal("S-K1", back.SampleId);
-        Assert.Equal(2, back.Results.Count);
+        Assert.Equal(3, back.Results.Count);
         PendingQueue.Remove(kept.Id);
         Assert.DoesNotContain(PendingQueue.GetAll(), p => p.Id == kept.Id);
     }

@@ -135,8 +135,7 @@ public partial class AddToQueueWindow : Window
 
         string gender = (GenderBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "ذكر";
         string phone = PhoneBox.Text.Trim();
-        // VisitTypeBox has no items here, so without a selected item the visit type falls back to
-        // "Blood".
+        // The chosen item's Tag is the visit type; without a selected item it falls back to "Blood".
         string visitType = (VisitTypeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Blood";
 
         WaitingQueue.Add(name, age, gender, phone, string.Empty, visitType, new List<string>());

@@ -29,7 +29,6 @@ public class PendingResult
             return $"منذ {(int)ago.TotalDays} يوم";
         }
     }
-    /// <summary>Results that the device flagged other than normal (H, L, A…).</summary>
-    [JsonIgnore] public int AbnormalCount =>
-        Results.Count(r => r.Flag.Length > 0 && !r.Flag.Equals("N", StringComparison.OrdinalIgnoreCase));
+    /// <summary>Results that the device flagged H, HH, L or LL, as AutoResultWindow counts them.</summary>
+    [JsonIgnore] public int AbnormalCount => Results.Count(r => r.Flag is "H" or "HH" or "L" or "LL");
 }

@@ -72,7 +72,6 @@ public static class LocalizationManager
         ["Add"]             = ("إضافة", "Add"),
         ["AddAll"]          = ("إضافة الكل", "Add All"),
         ["Delete"]          = ("حذف", "Delete"),
-        ["Copy"]            = ("نسخ", "Copy"),
         ["Error"]           = ("خطأ", "Error"),
         ["Warning"]         = ("تنبيه", "Warning"),
         ["Name"]            = ("الاسم", "Name"),
@@ -108,10 +107,6 @@ public static class LocalizationManager
         ["LabDevices"]      = ("أجهزة المختبر", "Lab Devices"),
         ["NoPermission"]    = ("ليس لديك صلاحية لفتح هذه الصفحة", "You do not have permission to open this page"),
         ["ContactManager"]  = ("راجع مدير النظام", "Please contact the administrator"),
-        ["ActivateNow"]     = ("تفعيل الآن", "Activate Now"),
-        ["LicMonthly"]      = ("شهري", "Monthly"),
-        ["LicLifetime"]     = ("دائمي", "Lifetime"),
-        ["LicTrial"]        = ("تجريبي", "Trial"),
 
         // -- نافذة حول البرنامج --
         ["About"]           = ("حول البرنامج", "About"),
@@ -141,41 +136,18 @@ public static class LocalizationManager
 
         // -- نافذة التفعيل --
         ["Activate"]        = ("تفعيل", "Activate"),
-        ["FreeTrial"]       = ("تجربة مجانية", "Free Trial"),
-        ["Copied"]          = ("تم النسخ", "Copied"),
-
-        // -- نافذة رمز الدخول --
-        ["WrongPin"]        = ("الرمز غير صحيح", "Wrong PIN"),
-        ["Enter"]           = ("دخول", "Enter"),
 
         // -- قائمة الانتظار وإضافة مريض للانتظار --
-        ["QueueEmpty"]      = ("فارغة", "Empty"),
-        ["QueueEnter"]      = ("إدخال ▶", "Enter ▶"),
         ["VisitType"]       = ("نوع الزيارة", "Visit Type"),
         ["QueueAdd"]        = ("اضافة", "Add"),
-        ["QueueCancel"]     = ("الغاء", "Cancel"),
 
         // -- نافذة تغيير الرمز --
         ["ChangePin"]       = ("تغيير الرمز", "Change PIN"),
-        ["NewPin"]          = ("الرمز الجديد", "New PIN"),
-        ["ConfirmPin"]      = ("تأكيد الرمز", "Confirm PIN"),
 
         // -- نافذة تعديل النتيجة --
         ["EditResult"]      = ("تعديل النتيجة", "Edit Result"),
 
-        // -- نافذة البحث التلقائي عن الأجهزة --
-        ["AutoDiscovery"]   = ("البحث التلقائي عن الأجهزة", "Automatic Device Discovery"),
-        ["NetworkRange"]    = ("نطاق الشبكة:", "Network range:"),
-        ["Scan"]            = ("🔍 بحث", "🔍 Search"),
-        ["ScanHint"]        = ("اضغط بحث للعثور على الأجهزة", "Press Search to find devices"),
-        ["DeviceAdded"]     = ("✅ تمت", "✅ Done"),
-
         // -- نافذة النتيجة التلقائية --
-        ["AutoResult"]      = ("نتيجة تلقائية", "Automatic Result"),
-        ["NameColon"]       = ("الاسم:", "Name:"),
-        ["AgeColon"]        = ("العمر:", "Age:"),
-        ["GenderColon"]     = ("الجنس:", "Gender:"),
-        ["SampleIdColon"]   = ("رقم العينة: ", "Sample No.: "),
         ["Ignore"]          = ("تجاهل", "Ignore"),
 
         // -- أجهزة المختبر --
