@@ -286,7 +286,7 @@ namespace VelroNo.Pages
             catch (Exception ex) { ShowError(ex); }
         }
 
-        // -- تعديل حقل من نتيجة البول أو الخروج --
+        // -- تعديل حقل من نتيجة البول أو البراز --
         private void EditFinding(Visit v, ArchiveResultRow row)
         {
             var win = new EditResultWindow(row.Name, row.Value, string.Empty) { Owner = Application.Current.MainWindow };
