@@ -74,12 +74,12 @@ namespace VelroNo.Helpers
         {
             if (d.GetValue(property) is not string text || BindingOperations.IsDataBound(d, property))
                 return;
-            var originals = Originals.GetOrCreateValue(d);
-            var localized = !LocalizationManager.IsLTR && originals.TryGetValue(property, out var kept) && kept.En == text
+            var localized = !LocalizationManager.IsLTR && Originals.TryGetValue(d, out var originals)
+                && originals.TryGetValue(property, out var kept) && kept.En == text
                 ? kept.Ar
                 : LocalizationManager.Localize(text);
             if (localized == text) return;
-            if (LocalizationManager.IsLTR) originals[property] = (text, localized);
+            if (LocalizationManager.IsLTR) Originals.GetOrCreateValue(d)[property] = (text, localized);
             d.SetValue(property, localized);
         }
     }
