@@ -68,9 +68,7 @@ public class AnalysisPagesTests
         var pus = sfa.Single(t => t.Name == "SFA Pus Cells");         // text, "Nil"
         var ranges = _db.GetAllRanges();
 
-        int Flag(TestConfig t, string v) => t.TestType == TestTypes.Numeric
-            ? RangeResolver.Evaluate(RangeResolver.Resolve(t, ranges, "ذكر", 35), v)
-            : ResultEvaluator.Evaluate(t, v);
+        int Flag(TestConfig t, string v) => ResultEvaluator.Evaluate(t, RangeResolver.Resolve(t, ranges, "ذكر", 35), v);
 
         Assert.Equal(AbnormalFlags.High, Flag(ph, "8.5"));
         Assert.Equal(AbnormalFlags.Normal, Flag(viscosity, "normal"));

@@ -35,7 +35,7 @@ public class ReportTests
         {
             var test = tests.Single(t => t.Name == e.test);
             var range = RangeResolver.Resolve(test, allRanges, gender, Patient.AgeToYears(age, AgeUnits.Year));
-            int flag = test.TestType == TestTypes.Numeric ? RangeResolver.Evaluate(range, e.value) : ResultEvaluator.Evaluate(test, e.value);
+            int flag = ResultEvaluator.Evaluate(test, range, e.value);
             return new Result { VisitId = visit.Id, TestId = test.Id, ResultValue = e.value, IsAbnormal = flag };
         }).ToList());
         db.LogAction(ActionTypes.Add, $"اضافة زيارة دم رقم {visit.Id} للمريض {name}");

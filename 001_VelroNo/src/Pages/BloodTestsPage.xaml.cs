@@ -680,9 +680,7 @@ namespace VelroNo.Pages
                 {
                     // The range is chosen by gender and by age in years, not by the entered unit.
                     var range    = RangeResolver.Resolve(x.test, allRanges, gender, ageYears);
-                    int isAbn    = x.test.TestType == "Numeric"
-                        ? RangeResolver.Evaluate(range, x.value)
-                        : ResultEvaluator.Evaluate(x.test, x.value);
+                    int isAbn    = ResultEvaluator.Evaluate(x.test, range, x.value);
 
                     return new Result
                     {

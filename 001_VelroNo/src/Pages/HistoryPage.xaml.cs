@@ -276,7 +276,7 @@ namespace VelroNo.Pages
             if (win.ShowDialog() != true) return;
             try
             {
-                int flag = numeric ? RangeResolver.Evaluate(range, win.NewValue) : ResultEvaluator.Evaluate(test, win.NewValue);
+                int flag = ResultEvaluator.Evaluate(test, range, win.NewValue);
                 _db.UpdateResult(r.Id, win.NewValue, flag);
                 _db.LogAction(ActionTypes.Edit,
                     $"تعديل نتيجة {test.Name} في الزيارة رقم {v.Id} للمريض {v.Patient.Name}: {r.ResultValue} ← {win.NewValue}");

@@ -145,9 +145,7 @@ namespace VelroNo.Pages
                     VisitId     = visit.Id,
                     TestId      = x.test.Id,
                     ResultValue = x.value,
-                    IsAbnormal  = x.test.TestType == TestTypes.Numeric
-                        ? RangeResolver.Evaluate(RangeResolver.Resolve(x.test, allRanges, p.Gender, ageYears), x.value)
-                        : ResultEvaluator.Evaluate(x.test, x.value)
+                    IsAbnormal  = ResultEvaluator.Evaluate(x.test, RangeResolver.Resolve(x.test, allRanges, p.Gender, ageYears), x.value)
                 }).ToList();
 
                 _db.AddResults(results);

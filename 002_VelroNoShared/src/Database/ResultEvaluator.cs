@@ -15,4 +15,8 @@ public static class ResultEvaluator
         return string.Equals(test.NormalText.Trim(), (value ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase)
             ? AbnormalFlags.Normal : AbnormalFlags.Abnormal;
     }
+
+    /// <summary>A numeric test against its range for the patient, any other against its expected text.</summary>
+    public static int Evaluate(TestConfig test, EffectiveRange range, string value)
+        => test.TestType == TestTypes.Numeric ? RangeResolver.Evaluate(range, value) : Evaluate(test, value);
 }
