@@ -43,6 +43,8 @@ public class RangeRulesTests
         Assert.Equal(AbnormalFlags.Normal, RangeResolver.Evaluate(range, "5.1"));
         Assert.Equal(AbnormalFlags.High, RangeResolver.Evaluate(range, "5.11"));
         Assert.Equal(AbnormalFlags.Low, RangeResolver.Evaluate(range, "3.4"));
+        // A comma is the decimal mark, as it is typed here: "5,1" is 5.1, not 51.
+        Assert.Equal(AbnormalFlags.Normal, RangeResolver.Evaluate(range, "5,1"));
         Assert.Equal(AbnormalFlags.Normal, RangeResolver.Evaluate(range, "hemolysed"));
 
         var text = new TestConfig { TestType = TestTypes.Text, NormalText = "Negative" };

@@ -112,9 +112,9 @@ public static class RangeResolver
     /// </summary>
     public static int Evaluate(EffectiveRange range, string value)
     {
-        // Invariant culture makes "5.1" parse the same on any machine, and a comma is read as a
-        // group separator, so "5,1" becomes 51.
-        if (!double.TryParse(value.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double numValue))
+        // Invariant culture makes "5.1" parse the same on any machine, and a comma is taken as the
+        // decimal mark, so "5,1" is 5.1 too.
+        if (!double.TryParse(value.Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double numValue))
             return AbnormalFlags.Normal;
 
         // Bounds are inclusive: with Max 5.10, a value of 5.10 is Normal and 5.11 is High.
