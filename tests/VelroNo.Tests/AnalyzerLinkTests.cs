@@ -14,7 +14,7 @@ public class AnalyzerLinkTests
 {
     private const string Hl7 =
         "MSH|^~\\&|Analyzer|CBC-1|VelroNo||20261213101500||ORU^R01|1|P|2.3.1\r" +
-        "PID|1||P77||Kareem^Ali||19900101|M\r" +
+        "PID|1||P77^^^CityLab||كريم^علي||19900101|M\r" +
         "OBR|1|S-{0}||||20261213101500\r" +
         "OBX|1|NM|WBC^WBC||12.5|10^9/L|4.0-10.0|H|||F\r" +
         "OBX|2|NM|HGB^HGB||14.1|g/dL|13.5-17.5|N|||F\r" +
@@ -46,22 +46,30 @@ public class AnalyzerLinkTests
         int port = FreePort();
         using var server = new LisServer { DeviceName = "Listen-CBC" };
         var got = Received(server, "Listen-CBC");
-        server.Start(port, Invoke);
+        // Without an invoker the message is raised on the link's own thread.
+        server.Start(port, null);
 
-        using var device = new TcpClient();
+        using var device = new TcpClient { NoDelay = true };
         await device.ConnectAsync(IPAddress.Loopback, port);
         var stream = device.GetStream();
-        await stream.WriteAsync(Encoding.UTF8.GetBytes("\x0B" + string.Format(Hl7, "L1") + "\x1C\r"));
+        // Two messages in one write; the first arrives in two reads that split a letter of the name.
+        var bytes = Encoding.UTF8.GetBytes("\x0B" + string.Format(Hl7, "L1") + "\x1C\r\x0B" + string.Format(Hl7, "L2") + "\x1C\r");
+        int split = Array.FindIndex(bytes, b => b >= 0x80) + 1;
+        await stream.WriteAsync(bytes.AsMemory(0, split));
+        await Task.Delay(300);
+        await stream.WriteAsync(bytes.AsMemory(split));
 
         var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("S-L1", msg.SampleId);
+        Assert.Equal("P77", msg.PatientId);
         Assert.Equal(3, msg.Results.Count);
         var ack = new byte[512];
         int n = await stream.ReadAsync(ack).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("MSA|AA", Encoding.UTF8.GetString(ack, 0, n));
 
         var queued = PendingQueue.GetAll().First(p => p.SampleId == "S-L1");
-        Assert.Equal("Ali Kareem", queued.PatientName);
+        Assert.Equal("علي كريم", queued.PatientName);
+        Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-L2" && p.Results.Count == 3);
         // Only H, HH, L and LL count, as on AutoResultWindow: the "A" flag does not.
         Assert.Equal(1, queued.AbnormalCount);
     }
@@ -74,7 +82,7 @@ public class AnalyzerLinkTests
         int port = ((IPEndPoint)device.LocalEndpoint).Port;
         using var client = new LisClient { DeviceName = "Connect-CBC" };
         var got = Received(client, "Connect-CBC");
-        client.Start("127.0.0.1", port, Invoke);
+        client.Start("127.0.0.1", port, null);
 
         using var socket = await device.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
         // No <VT>/<FS>: the message ends when the device stops sending.
@@ -83,6 +91,15 @@ public class AnalyzerLinkTests
         var msg = await got.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("S-C1", msg.SampleId);
         Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-C1" && p.DeviceName == "Connect-CBC");
+
+        // Two framed messages in one write are two results, each with its own three tests.
+        var second = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.MessageReceived += m => { if (m.SampleId == "S-C3") second.TrySetResult(); };
+        await socket.GetStream().WriteAsync(Encoding.UTF8.GetBytes(
+            "\x0B" + string.Format(Hl7, "C2") + "\x1C\r\x0B" + string.Format(Hl7, "C3") + "\x1C\r"));
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(3, PendingQueue.GetAll().First(p => p.SampleId == "S-C2").Results.Count);
+        Assert.Equal(3, PendingQueue.GetAll().First(p => p.SampleId == "S-C3").Results.Count);
         device.Stop();
     }
 

@@ -178,7 +178,7 @@ public static class Hl7Parser
         // PID|1||PatientID^^^Hospital||LastName^FirstName^Middle||DOB|Sex|...
         var f = line.Split(FieldSep);
         if (f.Length > 3 && f[3].Trim().Length > 0)
-            msg.PatientId = f[3].Trim();
+            msg.PatientId = f[3].Split(CompSep)[0].Trim();
 
         if (f.Length > 5 && f[5].Trim().Length > 0)
         {

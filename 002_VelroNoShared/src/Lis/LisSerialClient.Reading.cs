@@ -18,6 +18,9 @@ public partial class LisSerialClient
     {
         var sb = new StringBuilder();
         var buffer = new byte[4096];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        // One decoder for the port keeps a character split across two reads whole.
+        var decoder = Encoding.UTF8.GetDecoder();
         bool frameNumber = false, trailer = false;
         while (!token.IsCancellationRequested && _port?.IsOpen == true)
         {
@@ -46,7 +49,7 @@ public partial class LisSerialClient
                     continue;
                 }
                 if (b != Stx && b != Etx && b != Etb && b != Enq && b != Eot && b != Hl7Framing.EndBlock) continue;
-                sb.Append(Encoding.UTF8.GetString(buffer, start, i - start));
+                sb.Append(chars, 0, decoder.GetChars(buffer, start, i - start, chars, 0));
                 start = i + 1;
                 if (b == Stx) frameNumber = true;
                 else if (b == Etx || b == Etb) trailer = true;
@@ -54,7 +57,7 @@ public partial class LisSerialClient
                 else if (sb.ToString().Trim().Length > 0) FlushMessage(sb);
                 else sb.Clear();
             }
-            sb.Append(Encoding.UTF8.GetString(buffer, start, n - start));
+            sb.Append(chars, 0, decoder.GetChars(buffer, start, n - start, chars, 0));
         }
     }
 

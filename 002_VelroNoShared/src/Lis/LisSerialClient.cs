@@ -89,7 +89,10 @@ public partial class LisSerialClient : ILisConnection, System.IDisposable
             $"عيّنة: {msg.SampleId} · مريض: {msg.PatientName} · {msg.Results.Count} نتيجة");
         try { if (_port?.IsOpen == true) _port.Write(new byte[] { 0x06 }, 0, 1); }
         catch { }
-        _invoker?.Invoke(() => MessageReceived?.Invoke(msg));
+        if (_invoker != null)
+            _invoker(() => MessageReceived?.Invoke(msg));
+        else
+            MessageReceived?.Invoke(msg);
     }
 
     private void RaiseStatus(string msg)

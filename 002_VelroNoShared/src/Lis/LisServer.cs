@@ -82,6 +82,9 @@ public class LisServer : ILisConnection, System.IDisposable
         {
             var stream   = client.GetStream();
             var buffer   = new byte[65536];
+            var chars    = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+            // One decoder for the connection keeps a character split across two reads whole.
+            var decoder  = Encoding.UTF8.GetDecoder();
             var sb       = new StringBuilder();
             var lastData = System.DateTime.Now;
             Task<int>? readTask = null;
@@ -99,11 +102,11 @@ public class LisServer : ILisConnection, System.IDisposable
                         int n = await readTask;
                         readTask = null;
                         if (n == 0) break;                  // client disconnected
-                        sb.Append(Encoding.UTF8.GetString(buffer, 0, n));
+                        sb.Append(chars, 0, decoder.GetChars(buffer, 0, n, chars, 0));
                         lastData = System.DateTime.Now;
 
                         // Classic HL7 with <FS> marks the end immediately.
-                        if (Hl7Framing.LooksComplete(sb.ToString()))
+                        while (Hl7Framing.LooksComplete(sb.ToString()))
                             await FlushAndAck(sb, stream, token);
                     }
                     else if (sb.Length > 0)
@@ -121,8 +124,11 @@ public class LisServer : ILisConnection, System.IDisposable
 
     private async Task FlushAndAck(StringBuilder sb, NetworkStream stream, CancellationToken token)
     {
-        var chunk = sb.ToString();
-        sb.Clear();
+        // A message ends at its <FS>; what follows it stays for the next message.
+        var text  = sb.ToString();
+        int end   = text.IndexOf(Hl7Framing.EndBlock);
+        var chunk = end < 0 ? text : text[..(end + 1)];
+        sb.Remove(0, chunk.Length);
         ProcessMessage(chunk);
         try
         {
@@ -144,7 +150,10 @@ public class LisServer : ILisConnection, System.IDisposable
         }
         LisTrace.Record(DeviceName, "تم التحليل",
             $"عيّنة: {msg.SampleId} · مريض: {msg.PatientName} · {msg.Results.Count} نتيجة");
-        _invoker?.Invoke(() => MessageReceived?.Invoke(msg));
+        if (_invoker != null)
+            _invoker(() => MessageReceived?.Invoke(msg));
+        else
+            MessageReceived?.Invoke(msg);
     }
 
     private void RaiseStatus(string msg)
