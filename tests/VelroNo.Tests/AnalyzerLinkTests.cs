@@ -176,5 +176,16 @@ public class AnalyzerLinkTests
         Assert.Equal(3, back.Results.Count);
         PendingQueue.Remove(kept.Id);
         Assert.DoesNotContain(PendingQueue.GetAll(), p => p.Id == kept.Id);
+
+        // A file that cannot be read at start is not saved over by the next result.
+        string file = Path.Combine(VelroNo.Shared.Database.VelroNoDbContext.AppDataDir, "pending_results.json");
+        const string cutOff = "[{\"Id\":";
+        File.WriteAllText(file, cutOff);
+        type.GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        PendingQueue.Load();
+        var late = PendingQueue.Add(msg, "Reload-CBC");
+        Assert.Equal(cutOff, File.ReadAllText(file));
+        File.Delete(file);
+        PendingQueue.Remove(late.Id);
     }
 }

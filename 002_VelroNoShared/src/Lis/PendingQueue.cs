@@ -28,8 +28,8 @@ public static class PendingQueue
     {
         lock (_lock)
         {
-            // The flag is set before reading, so a missing or unreadable file is not retried on
-            // later calls.
+            // The flag is set before reading and cleared again when the file cannot be read, so a
+            // later call reads it again.
             if (_loaded) return;
             _loaded = true;
             try
@@ -47,13 +47,16 @@ public static class PendingQueue
                     _items.AddRange(list.Where(x => x.ArrivedAt > cutoff));
                 }
             }
-            catch { }
+            catch { _loaded = false; }
         }
         Changed?.Invoke();
     }
 
     private static void Save()
     {
+        // A file not read yet is read first, and one that cannot be read is not saved over.
+        if (!_loaded) Load();
+        if (!_loaded) return;
         try
         {
             var json = JsonSerializer.Serialize(_items, JsonOpts);
