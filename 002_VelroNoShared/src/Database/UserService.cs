@@ -102,10 +102,9 @@ namespace VelroNo.Shared.Database
             using var db = CreateContext();
             var user = db.AppUsers.Find(userId);
             if (user == null) return (false, "المستخدم غير موجود");
-            // Only active admins are counted, so an admin can be deleted only when at least one
-            // other active admin remains; deleting an inactive admin while one active admin exists
-            // is still refused if it leaves the count at one.
-            if (user.Role == "Admin" && db.AppUsers.Count(u => u.Role == "Admin" && u.IsActive) <= 1)
+            // Only the other active admins are counted, so an admin can be deleted only when at
+            // least one other active admin remains, whether the deleted one is active or not.
+            if (user.Role == "Admin" && db.AppUsers.Count(u => u.Role == "Admin" && u.IsActive && u.Id != userId) < 1)
                 return (false, "لا يمكن حذف المدير الوحيد");
             db.AppUsers.Remove(user);
             db.SaveChanges();
