@@ -167,10 +167,9 @@ public class ReportPdfService
         string labAddress = db.GetSetting("lab_address", "");
         string labPhone = db.GetSetting("lab_phone", "");
         float headerMm = 30f, footerMm = 20f;
-        // On a non-numeric setting TryParse writes 0 into the out variable, so the margin becomes
-        // 0 mm rather than keeping the 30 or 20 defaults assigned above.
-        float.TryParse(db.GetSetting("header_mm", "30"), NumberStyles.Any, CultureInfo.InvariantCulture, out headerMm);
-        float.TryParse(db.GetSetting("footer_mm", "20"), NumberStyles.Any, CultureInfo.InvariantCulture, out footerMm);
+        // An empty or non-numeric setting keeps the 30 or 20 mm default.
+        if (!float.TryParse(db.GetSetting("header_mm", "30"), NumberStyles.Any, CultureInfo.InvariantCulture, out headerMm)) headerMm = 30f;
+        if (!float.TryParse(db.GetSetting("footer_mm", "20"), NumberStyles.Any, CultureInfo.InvariantCulture, out footerMm)) footerMm = 20f;
 
         // The name has one-second resolution. Two reports built within the same second share a
         // path, and FileMode.Create overwrites the earlier one.
