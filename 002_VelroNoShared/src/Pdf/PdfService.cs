@@ -449,10 +449,16 @@ namespace VelroNo.Shared.Pdf
             {
                 // Without a usable name, the file name uses the tick count so that successive
                 // files do not collide. Named files repeat for the same patient, type and day, and
-                // FileMode.Create then replaces the earlier file.
+                // the earlier file is replaced.
                 fileName = $"VelroNo_{prefix}_{DateTime.Now.Ticks}.pdf";
             }
-            return Path.Combine(ReportsFolder, fileName);
+            var path = Path.Combine(ReportsFolder, fileName);
+            // An earlier file still open in a viewer cannot be replaced; the new one then takes
+            // the time in its name.
+            try { if (File.Exists(path)) File.Delete(path); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            { path = Path.Combine(ReportsFolder, $"{Path.GetFileNameWithoutExtension(fileName)} {DateTime.Now:HHmmss}.pdf"); }
+            return path;
         }
 
         private static void OpenAndScheduleDelete(string path)
