@@ -588,7 +588,7 @@ namespace VelroNo.Pages
         /// <summary>
         /// Returns false only for unparsable text. When the checkbox is off, it succeeds with a
         /// null time. An empty box gives the current moment. Otherwise the parsed time is added to
-        /// today's date, so "14:05" becomes 14:05 today.
+        /// today's date, so "14:05" becomes 14:05 today, and an hour alone, "14", 14:00 today.
         /// </summary>
         private bool TryReadSampleTime(out DateTime? sampleTime)
         {
@@ -603,7 +603,8 @@ namespace VelroNo.Pages
                 return true;
             }
 
-            if (!TimeSpan.TryParse(raw, out var tod))
+            // TimeSpan reads a bare number as days, so an hour alone is given its minutes first.
+            if (!TimeSpan.TryParse(raw.All(char.IsDigit) ? raw + ":00" : raw, out var tod))
                 return false;
 
             sampleTime = DateTime.Now.Date.Add(tod);
