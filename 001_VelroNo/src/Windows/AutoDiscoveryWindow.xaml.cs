@@ -21,11 +21,11 @@ public partial class AutoDiscoveryWindow : Window
         new("Mindray",    "CBC",         "HL7",  3000, "\x0BMSH|", "MSH"),
         new("Mindray",    "Chemistry",   "HL7",  3001, "\x0BMSH|", "MSH"),
         new("Mindray",    "Immunoassay", "HL7",  3002, "\x0BMSH|", "MSH"),
-        new("Sysmex",     "CBC",         "ASTM", 3100, "ENQ\r",    "ACK"),
+        new("Sysmex",     "CBC",         "ASTM", 3100, "\x05",     "\x06"),
         new("Cobas",      "Chemistry",   "HL7",  3200, "\x0BMSH|", "MSH"),
-        new("Dirui",      "Chemistry",   "ASTM", 3300, "ENQ\r",    "ACK"),
-        new("Dirui",      "Urine",       "ASTM", 3301, "ENQ\r",    "ACK"),
-        new("ABX",        "CBC",         "ASTM", 3400, "ENQ\r",    "ACK"),
+        new("Dirui",      "Chemistry",   "ASTM", 3300, "\x05",     "\x06"),
+        new("Dirui",      "Urine",       "ASTM", 3301, "\x05",     "\x06"),
+        new("ABX",        "CBC",         "ASTM", 3400, "\x05",     "\x06"),
     };
 
     public AutoDiscoveryWindow() => InitializeComponent();
@@ -334,21 +334,30 @@ public partial class AutoDiscoveryWindow : Window
 
     private void BtnAddAll_Click(object sender, RoutedEventArgs e)
     {
+        int added = 0;
         foreach (var device in _found)
-            AddDevice(device);
+            if (AddDevice(device)) added++;
 
-        // This is set even when _found is empty.
-        DevicesAdded = true;
+        // A device that could not be saved is named in the log, and the window stays open on it.
+        if (added < _found.Count)
+        {
+            MessageBox.Show($"تعذر حفظ {_found.Count - added} من {_found.Count} جهاز — راجع السجل.",
+                "VelroNo", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         MessageBox.Show(
             $"تم إضافة {_found.Count} جهاز بنجاح!\n\nاضغط 'إعادة تشغيل الخدمة' لتفعيلهم.",
             "VelroNo", MessageBoxButton.OK, MessageBoxImage.Information);
         Close();
     }
 
-    private void AddDevice(DiscoveredDevice device)
+    private bool AddDevice(DiscoveredDevice device)
     {
         try
         {
+            // A device saved already, by its own button or an earlier add, keeps its driver, its
+            // local port and its mapping.
+            if (DeviceDriver.LoadAll().Any(d => d.Device == device.Vendor + " (" + device.Ip + ")")) return true;
             var existing = DeviceDriver.LoadAll()
                 .Select(d => d.Port).ToHashSet();
             // Picks the lowest free local port from 5100 up. For example, if 5100 and 5101 are
@@ -371,11 +380,14 @@ public partial class AutoDiscoveryWindow : Window
             // Only set after Save returns without throwing.
             DevicesAdded = true;
             Log($"✅ تم حفظ {device.Vendor} ({device.Ip})");
+            return true;
         }
         catch (Exception ex)
         {
-            // A failed save is only logged. Other devices in an add-all loop are still attempted.
+            // A failed save is logged and returns false. Other devices in an add-all loop are
+            // still attempted.
             Log($"❌ خطأ في حفظ {device.Vendor}: {ex.Message}");
+            return false;
         }
     }
 
