@@ -357,8 +357,9 @@ public partial class AutoDiscoveryWindow : Window
         {
             // A device saved already, by its own button or an earlier add, keeps its driver, its
             // local port and its mapping.
-            if (DeviceDriver.LoadAll().Any(d => d.Device == device.Vendor + " (" + device.Ip + ")")) return true;
-            var existing = DeviceDriver.LoadAll()
+            var drivers = DeviceDriver.LoadAll();
+            if (drivers.Any(d => d.Device == device.Vendor + " (" + device.Ip + ")")) return true;
+            var existing = drivers
                 .Select(d => d.Port).ToHashSet();
             // Picks the lowest free local port from 5100 up. For example, if 5100 and 5101 are
             // taken, 5102 is used. The saved list is reloaded on every call, so a port saved by an
