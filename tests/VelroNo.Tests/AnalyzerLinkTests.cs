@@ -46,6 +46,8 @@ public class AnalyzerLinkTests
         int port = FreePort();
         using var server = new LisServer { DeviceName = "Listen-CBC" };
         var got = Received(server, "Listen-CBC");
+        var second = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        server.MessageReceived += m => { if (m.SampleId == "S-L2") second.TrySetResult(); };
         // Without an invoker the message is raised on the link's own thread.
         server.Start(port, null);
 
@@ -67,6 +69,7 @@ public class AnalyzerLinkTests
         int n = await stream.ReadAsync(ack).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Contains("MSA|AA", Encoding.UTF8.GetString(ack, 0, n));
 
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var queued = PendingQueue.GetAll().First(p => p.SampleId == "S-L1");
         Assert.Equal("علي كريم", queued.PatientName);
         Assert.Contains(PendingQueue.GetAll(), p => p.SampleId == "S-L2" && p.Results.Count == 3);
