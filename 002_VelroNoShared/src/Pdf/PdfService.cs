@@ -118,11 +118,11 @@ namespace VelroNo.Shared.Pdf
                 ps.Address    = db.GetSetting("lab_address", "");
                 ps.Phone      = db.GetSetting("lab_phone",   "");
                 ps.LogoPath   = db.GetSetting("logo_path",   "");
-                int tmp = 1;
+                int template = 1;
                 // Only templates 1–4 are accepted. Any other number, or text that does not parse,
                 // leaves Template at 1 (blue).
-                if (int.TryParse(db.GetSetting("report_template", "1"), out tmp) && tmp >= 1 && tmp <= 4)
-                    ps.Template = tmp;
+                if (int.TryParse(db.GetSetting("report_template", "1"), out template) && template >= 1 && template <= 4)
+                    ps.Template = template;
                 ps.TemplatePdfPath = db.GetSetting("template_pdf_path", "");
                 // Settings are parsed with the invariant culture, so "12.5" reads the same on any
                 // system locale. Values are clamped to 0–80 mm for the header and 0–60 mm for the
@@ -149,9 +149,6 @@ namespace VelroNo.Shared.Pdf
             var (primary, lightBg, _) = TemplateColors(ps.Template);
             var outer = new PdfPTable(1) { WidthPercentage = 100 };
 
-            // الشعار أول حاجة في الصفحة
-            var canvas = writer.DirectContent;
-
             // اسم المعمل تحت الشعار — في نفس الخلية
             var inner = new PdfPTable(1) { WidthPercentage = 100 };
 
@@ -161,7 +158,7 @@ namespace VelroNo.Shared.Pdf
 
             // اسم المعمل تحت الشعار بمسافة كبيرة
             var nameFont = new Font(_base, 20, Font.BOLD, new BaseColor(
-                ps.Template == 1 ? 26 : ps.Template == 2 ? 26 : ps.Template == 3 ? 26 : 26,
+                26,
                 58, ps.Template == 3 ? 106 : ps.Template == 4 ? 37 : 106));
             var specFont = new Font(_base, 10, Font.NORMAL, new BaseColor(90, 122, 154));
 
@@ -367,7 +364,7 @@ namespace VelroNo.Shared.Pdf
                 if (isMatch) line += " ←";
 
                 var font = isMatch
-                    ? new Font(_base, 8, Font.BOLD,   new BaseColor(26, 90, 192))
+                    ? new Font(_base, 8, Font.BOLD,   BlueText)
                     : _small;
                 phrase.Add(new Chunk(line + Environment.NewLine, font));
             }
@@ -570,8 +567,8 @@ namespace VelroNo.Shared.Pdf
             int age_years = VelroNo.Shared.Models.Patient.AgeToYears(age, ageUnit);
             var path = TempPdfPath("Blood", patientName);
             var ps   = LoadPrintSettings();
-            var (primaryBlue, blueLight, blueFooter) = TemplateColors(ps.Template);
-            var titleFont = new Font(_base, 13, Font.BOLD, primaryBlue);
+            var (primary, light, footer) = TemplateColors(ps.Template);
+            var titleFont = new Font(_base, 13, Font.BOLD, primary);
 
             // The top and bottom margins are 20 pt plus the configured millimetres in points. For
             // example, 30 mm gives 20 + 30 × 2.83465 ≈ 105 pt, which leaves room for a pre-printed
@@ -584,7 +581,7 @@ namespace VelroNo.Shared.Pdf
             // With a template PDF or pre-printed paper, the footer is assumed to be on the page
             // already. It must be set before doc.Open() so it fires for the first page.
             if (!hasTemplate && !ps.PrePrinted && ps.LabName.Length > 0)
-                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, primaryBlue, blueFooter);
+                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, primary, footer);
             doc.Open();
 
             // Template PDF background or programmatic header
@@ -596,7 +593,7 @@ namespace VelroNo.Shared.Pdf
             var reportTitle = BuildReportTitle(results);
             doc.Add(new Paragraph(reportTitle, titleFont) { Alignment=Element.ALIGN_CENTER, SpacingAfter=8 });
 
-            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, blueLight, ageUnit));
+            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, light, ageUnit));
 
             var allRanges = new DatabaseService().GetAllRanges();
 
@@ -611,7 +608,7 @@ namespace VelroNo.Shared.Pdf
             // Lightens the template colour 60% toward white for the column headers. For template 1
             // (26,106,191): 26 + 229 × 0.6 ≈ 163, 106 + 149 × 0.6 ≈ 195, 191 + 64 × 0.6 ≈ 229,
             // giving (163,195,229).
-            var hColor = new BaseColor((int)(primaryBlue.R + (255-primaryBlue.R)*0.6), (int)(primaryBlue.G + (255-primaryBlue.G)*0.6), (int)(primaryBlue.B + (255-primaryBlue.B)*0.6));
+            var hColor = new BaseColor((int)(primary.R + (255-primary.R)*0.6), (int)(primary.G + (255-primary.G)*0.6), (int)(primary.B + (255-primary.B)*0.6));
             bTable.AddCell(LtrCell("Test",         _header, hColor, Element.ALIGN_CENTER));
             bTable.AddCell(LtrCell("Result",       _header, hColor, Element.ALIGN_CENTER));
             if (hasPrevious)
@@ -641,9 +638,9 @@ namespace VelroNo.Shared.Pdf
                     Font resultFont;
                     switch (r.IsAbnormal)
                     {
-                        case 1:  resultStr = r.ResultValue + "  H"; resultFont = _redBold;  break;
-                        case -1: resultStr = r.ResultValue + "  L"; resultFont = _blueBold; break;
-                        case 2:  resultStr = r.ResultValue + "  !"; resultFont = _redBold;  break;
+                        case AbnormalFlags.High:     resultStr = r.ResultValue + "  H"; resultFont = _redBold;  break;
+                        case AbnormalFlags.Low:      resultStr = r.ResultValue + "  L"; resultFont = _blueBold; break;
+                        case AbnormalFlags.Abnormal: resultStr = r.ResultValue + "  !"; resultFont = _redBold;  break;
                         default: resultStr = r.ResultValue;         resultFont = _normal;   break;
                     }
                     // This check runs after the abnormal-flag switch on purpose. A positive
@@ -683,15 +680,15 @@ namespace VelroNo.Shared.Pdf
         {
             var path = TempPdfPath("Urine", patientName);
             var ps   = LoadPrintSettings();
-            var (pb, bl, bf) = TemplateColors(ps.Template);
-            var titleFont = new Font(_base, 13, Font.BOLD, pb);
+            var (primary, light, footer) = TemplateColors(ps.Template);
+            var titleFont = new Font(_base, 13, Font.BOLD, primary);
 
             using var doc = new Document(PageSize.A4, 36, 36, 20 + ps.HeaderMm * MmPt, 20 + ps.FooterMm * MmPt);
             using var fs  = new FileStream(path, FileMode.Create);
             var writer = PdfWriter.GetInstance(doc, fs);
             bool hasTpl = ps.TemplatePdfPath.Length > 0 && File.Exists(ps.TemplatePdfPath);
             if (!hasTpl && !ps.PrePrinted && ps.LabName.Length > 0)
-                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, pb, bf);
+                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, primary, footer);
             doc.Open();
 
             if (hasTpl) ApplyPdfTemplate(writer, ps.TemplatePdfPath);
@@ -699,13 +696,13 @@ namespace VelroNo.Shared.Pdf
 
             doc.Add(new Paragraph("GENERAL URINE EXAMINATION (G.U.E)", titleFont)
                 { Alignment=Element.ALIGN_CENTER, SpacingAfter=8 });
-            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, bl, ageUnit));
+            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, light, ageUnit));
 
             var t = new PdfPTable(4) { WidthPercentage=100 };
             t.SetWidths(new float[] { 1.6f, 1.4f, 1.6f, 1.4f });
 
             // Physical & Chemical
-            AddSectionHeader(t, "PHYSICAL AND CHEMICAL EXAMINATION", bl);
+            AddSectionHeader(t, "PHYSICAL AND CHEMICAL EXAMINATION", light);
             AddPairRow(t, "Color",        u.Color,        "Appearance",   u.Appearance);
             AddPairRow(t, "Reaction PH",  u.PH,           "Sp. Gravity",  u.SpGravity);
             AddPairRow(t, "Protein",      u.Protein,      "Glucose",      u.Glucose);
@@ -713,7 +710,7 @@ namespace VelroNo.Shared.Pdf
             AddPairRow(t, "Urobilinogen", u.Urobilinogen, "Nitrite",      u.Nitrite);
 
             // Microscopic
-            AddSectionHeader(t, "MICROSCOPIC EXAMINATION per HPF", bl);
+            AddSectionHeader(t, "MICROSCOPIC EXAMINATION per HPF", light);
             AddPairRow(t, "Pus Cells",       u.PusCells,  "RBCs",          u.RBCs);
             AddPairRow(t, "Epithelial Cells",u.EpCells,   "Casts",         u.Casts);
             AddPairRow(t, "Crystals",        u.Crystals,  "Bacteria",      u.Bacteria);
@@ -731,32 +728,31 @@ namespace VelroNo.Shared.Pdf
         {
             var path = TempPdfPath("Stool", patientName);
             var ps   = LoadPrintSettings();
-            var (pb, bl, bf) = TemplateColors(ps.Template);
-            var pinkBg = new BaseColor(216, 245, 224); // reuse as section header light
-            var titleFont = new Font(_base, 13, Font.BOLD, pb);
+            var (primary, light, footer) = TemplateColors(ps.Template);
+            var titleFont = new Font(_base, 13, Font.BOLD, primary);
 
             using var doc = new Document(PageSize.A4, 36, 36, 20 + ps.HeaderMm * MmPt, 20 + ps.FooterMm * MmPt);
             using var fs  = new FileStream(path, FileMode.Create);
             var writer = PdfWriter.GetInstance(doc, fs);
             bool hasTpl = ps.TemplatePdfPath.Length > 0 && File.Exists(ps.TemplatePdfPath);
             if (!hasTpl && !ps.PrePrinted && ps.LabName.Length > 0)
-                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, pb, bf);
+                writer.PageEvent = new LabFooterEvent(_base, ps.Phone, ps.Address, primary, footer);
             doc.Open();
 
             if (hasTpl) ApplyPdfTemplate(writer, ps.TemplatePdfPath);
             else if (!ps.PrePrinted && ps.LabName.Length > 0) doc.Add(BuildLabHeader(ps, writer));
 
             doc.Add(new Paragraph("STOOL ANALYSIS", titleFont) { Alignment=Element.ALIGN_CENTER, SpacingAfter=8 });
-            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, bl, ageUnit));
+            doc.Add(BuildPatientHeader(visitId, patientName, visitDate, age, gender, light, ageUnit));
 
             var t = new PdfPTable(4) { WidthPercentage=100 };
             t.SetWidths(new float[] { 1.6f, 1.4f, 1.6f, 1.4f });
 
-            AddSectionHeader(t, "MACROSCOPIC EXAMINATION", bl);
+            AddSectionHeader(t, "MACROSCOPIC EXAMINATION", light);
             AddPairRow(t, "Color",        s.Color,       "Consistency",  s.Consistency);
             AddPairRow(t, "Mucus",        s.Mucus,       "Blood",        s.Blood);
 
-            AddSectionHeader(t, "MICROSCOPIC EXAMINATION", pinkBg);
+            AddSectionHeader(t, "MICROSCOPIC EXAMINATION", T2Light);
             AddPairRow(t, "Pus Cells",    s.WBC,         "RBCs",         s.RBC);
             AddPairRow(t, "Fat Droplets", s.FatGlobules, "Undigested Food", s.UndigestedFood);
 
@@ -764,7 +760,7 @@ namespace VelroNo.Shared.Pdf
             AddPairRow(t, "Ova",         s.OvaParasites,     "Larvae",              s.Larvae);
             AddPairRow(t, "Protozoa (cysts)", s.Cysts,    "Protozoa (vegetative)",  s.ProtozoaVegetative);
 
-            AddSectionHeader(t, "BIOCHEMICAL TESTS", new BaseColor(214, 233, 255));
+            AddSectionHeader(t, "BIOCHEMICAL TESTS", T1Light);
             AddPairRow(t, "pH",          s.PH,          "Occult Blood",          s.OccultBlood);
             var rsL = LtrCell("Reducing Substances", _bold);
             // A span of 3 completes the four-column row after the label cell.
@@ -833,7 +829,7 @@ namespace VelroNo.Shared.Pdf
             var barFont  = new Font(_base, 6.5f * scale, Font.BOLD, White);
             var nameFont = new Font(_base, 8f   * scale, Font.BOLD, BaseColor.BLACK);
             var lblFont  = new Font(_base, 5.5f * scale, Font.NORMAL, BaseColor.BLACK);
-            var testFont = new Font(_base, 5f   * scale, Font.BOLD, new BaseColor(26,106,191));
+            var testFont = new Font(_base, 5f   * scale, Font.BOLD, T1Primary);
 
             var table = new PdfPTable(2) { WidthPercentage = 100 };
             table.SetWidths(new float[] { 1, 1 });
@@ -903,8 +899,7 @@ namespace VelroNo.Shared.Pdf
             using var bmp = writer.Write(value);
             using var stream = new MemoryStream();
             bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-            var img = iTextSharp.text.Image.GetInstance(stream.ToArray());
-            return img;
+            return iTextSharp.text.Image.GetInstance(stream.ToArray());
         }
 
         public string PrintInvoice(int visitId, string patientName, DateTime date,
@@ -912,10 +907,9 @@ namespace VelroNo.Shared.Pdf
         {
             var path = TempPdfPath("Invoice", patientName);
             var ps   = LoadPrintSettings();
-            var (pb, bl, bf) = TemplateColors(ps.Template);
-            var titleFont = new Font(_base, 13, Font.BOLD, pb);
-            var blHeader  = new BaseColor((int)(pb.R + (255 - pb.R) * 0.6), (int)(pb.G + (255 - pb.G) * 0.6), (int)(pb.B + (255 - pb.B) * 0.6));
-            var blLight   = new BaseColor(216, 245, 224);
+            var (primary, light, footer) = TemplateColors(ps.Template);
+            var titleFont = new Font(_base, 13, Font.BOLD, primary);
+            var headerColor = new BaseColor((int)(primary.R + (255 - primary.R) * 0.6), (int)(primary.G + (255 - primary.G) * 0.6), (int)(primary.B + (255 - primary.B) * 0.6));
 
             using var doc = new Document(PageSize.A4, 40, 40, 20 + ps.HeaderMm * MmPt, 20 + ps.FooterMm * MmPt);
             using var fs  = new FileStream(path, FileMode.Create);
@@ -931,16 +925,16 @@ namespace VelroNo.Shared.Pdf
             var pt = new PdfPTable(3) { WidthPercentage=100 };
             pt.SetWidths(new float[] { 2, 1.5f, 1.2f });
             pt.RunDirection = PdfWriter.RUN_DIRECTION_RTL;
-            pt.AddCell(RtlCell("المريض: " + patientName, _bold, bl, Element.ALIGN_RIGHT));
-            pt.AddCell(RtlCell("التاريخ: " + date.ToString("yyyy-MM-dd"), _normal, bl, Element.ALIGN_RIGHT));
-            pt.AddCell(RtlCell("رقم: " + visitId.ToString(), _normal, bl, Element.ALIGN_RIGHT));
+            pt.AddCell(RtlCell("المريض: " + patientName, _bold, light, Element.ALIGN_RIGHT));
+            pt.AddCell(RtlCell("التاريخ: " + date.ToString("yyyy-MM-dd"), _normal, light, Element.ALIGN_RIGHT));
+            pt.AddCell(RtlCell("رقم: " + visitId.ToString(), _normal, light, Element.ALIGN_RIGHT));
             pt.SpacingAfter = 12;
             doc.Add(pt);
 
             var iTable = new PdfPTable(2) { WidthPercentage=100 };
             iTable.SetWidths(new float[] { 4, 1.4f });
-            iTable.AddCell(LtrCell("Test / التحليل", _header, blHeader, Element.ALIGN_CENTER));
-            iTable.AddCell(LtrCell("Price / السعر", _header, blHeader, Element.ALIGN_CENTER));
+            iTable.AddCell(LtrCell("Test / التحليل", _header, headerColor, Element.ALIGN_CENTER));
+            iTable.AddCell(LtrCell("Price / السعر", _header, headerColor, Element.ALIGN_CENTER));
             double sub = 0;
             foreach (var item in items)
             {
@@ -969,7 +963,7 @@ namespace VelroNo.Shared.Pdf
             AddRow("Paid",     paid,      _normal);
             // Any amount still owed is shaded red. Zero or overpayment gets the light green
             // background.
-            AddRow("Remaining",remaining, _redBold, remaining > 0 ? new BaseColor(255,224,224) : blLight);
+            AddRow("Remaining",remaining, _redBold, remaining > 0 ? new BaseColor(255,224,224) : T2Light);
             doc.Add(summary);
 
             doc.Close();
