@@ -494,7 +494,7 @@ public class DatabaseService
     {
         using var db = CreateContext();
         // Any non-zero flag counts as abnormal, over all results ever stored, not just today's.
-        return db.Results.Count(r => r.IsAbnormal != 0);
+        return db.Results.Count(r => r.IsAbnormal != AbnormalFlags.Normal);
     }
 
     public List<Visit> GetRecentVisits(int count = 5)

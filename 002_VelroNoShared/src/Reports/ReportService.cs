@@ -70,7 +70,7 @@ public static class ReportService
                 var results = db.GetResultsByVisit(v.Id);
                 row.TestsCount = results.Count;
                 data.TotalTests += results.Count;
-                data.AbnormalResults += results.Count(r => r.IsAbnormal != 0);
+                data.AbnormalResults += results.Count(r => r.IsAbnormal != AbnormalFlags.Normal);
 
                 foreach (var r in results)
                 {
