@@ -17,8 +17,8 @@ public static class Hl7Parser
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
 
-        raw = raw.Replace("\x0B", string.Empty)
-                 .Replace("\x1C", string.Empty)
+        raw = raw.Replace(Hl7Framing.StartBlock.ToString(), string.Empty)
+                 .Replace(Hl7Framing.EndBlock.ToString(), string.Empty)
                  .Trim();
 
         var lines = raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

@@ -16,8 +16,8 @@ public partial class LisSerialClient : ILisConnection, System.IDisposable
     public string ComPort { get; private set; } = "COM1";
     public int BaudRate { get; private set; } = 9600;
     public int DataBits { get; private set; } = 8;
-    public Parity Parity_ { get; private set; } = Parity.None;
-    public StopBits StopBits_ { get; private set; } = StopBits.One;
+    public Parity Parity { get; private set; } = Parity.None;
+    public StopBits StopBits { get; private set; } = StopBits.One;
 
     private SerialPort? _port;
     private CancellationTokenSource? _cts;
@@ -37,14 +37,14 @@ public partial class LisSerialClient : ILisConnection, System.IDisposable
         ComPort = comPort.Trim();
         BaudRate = baudRate;
         DataBits = dataBits;
-        Parity_ = parity;
-        StopBits_ = stopBits;
+        Parity = parity;
+        StopBits = stopBits;
         _invoker = invoker;
         _cts = new CancellationTokenSource();
 
         try
         {
-            _port = new SerialPort(ComPort, BaudRate, Parity_, DataBits, StopBits_)
+            _port = new SerialPort(ComPort, BaudRate, Parity, DataBits, StopBits)
             {
                 ReadTimeout = IdleFlushMs,
                 WriteTimeout = 2000,
@@ -87,7 +87,7 @@ public partial class LisSerialClient : ILisConnection, System.IDisposable
         }
         LisTrace.Record(DeviceName, "تم التحليل",
             $"عيّنة: {msg.SampleId} · مريض: {msg.PatientName} · {msg.Results.Count} نتيجة");
-        try { if (_port?.IsOpen == true) _port.Write(new byte[] { 0x06 }, 0, 1); }
+        try { if (_port?.IsOpen == true) _port.Write(new byte[] { Ack }, 0, 1); }
         catch { }
         if (_invoker != null)
             _invoker(() => MessageReceived?.Invoke(msg));
