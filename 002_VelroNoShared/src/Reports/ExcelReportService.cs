@@ -135,7 +135,7 @@ public static class ExcelReportService
             StyleHeaderRow(ws2, r, 1, 10);
             // Records the header row; freezing that many rows keeps the title, blank row and
             // header visible while scrolling.
-            int dataStart = r;
+            int headerRow = r;
             r++;
 
             bool alt2 = false;
@@ -201,7 +201,7 @@ public static class ExcelReportService
             ws2.Column(10).Width = 14;
 
             // تجميد رأس الجدول
-            ws2.SheetView.FreezeRows(dataStart);
+            ws2.SheetView.FreezeRows(headerRow);
         }
 
         wb.SaveAs(path);
