@@ -21,7 +21,7 @@ namespace VelroNo
         /// Keyed by device name, so two drivers with the same Device get one connection: the first
         /// that starts wins and later ones are skipped.
         /// </summary>
-        private static readonly Dictionary<string, ILisConnection> _servers = new();
+        private static readonly Dictionary<string, ILisConnection> _connections = new();
         private static List<DeviceDriver> _drivers = new();
 
         private static readonly System.Windows.Media.SolidColorBrush ColorActive
@@ -65,12 +65,12 @@ namespace VelroNo
             {
                 // Skips a device already started, so a duplicate device name never opens a second
                 // connection.
-                if (_servers.ContainsKey(driver.Device)) continue;
+                if (_connections.ContainsKey(driver.Device)) continue;
                 var conn = CreateConnection(driver);
                 // A null connection means the driver was not configured or failed to start; it is
-                // left out of _servers and out of the ready count.
+                // left out of _connections and out of the ready count.
                 if (conn == null) continue;
-                _servers[driver.Device] = conn;
+                _connections[driver.Device] = conn;
                 started++;
             }
 
@@ -162,7 +162,7 @@ namespace VelroNo
             if (pending > 0)
                 SetIndicator(true, ColorPending, $"{pending} نتيجة بانتظار المراجعة");
             else
-                SetIndicator(true, ColorListening, $"{_servers.Count} جهاز جاهز للاستقبال");
+                SetIndicator(true, ColorListening, $"{_connections.Count} جهاز جاهز للاستقبال");
         }
 
         // ── Indicator ───────────────────────────────────────────────────────────
@@ -207,7 +207,7 @@ namespace VelroNo
             return _drivers.Select(d => (
                 d.Device,
                 d.IsConnectMode ? d.RemotePort : d.Port,
-                _servers.ContainsKey(d.Device) && _servers[d.Device].IsRunning)).ToList();
+                _connections.ContainsKey(d.Device) && _connections[d.Device].IsRunning)).ToList();
         }
 
         /// <summary>
@@ -216,13 +216,13 @@ namespace VelroNo
         public static int Restart()
         {
             // Stop all running connections
-            foreach (var conn in _servers.Values)
+            foreach (var conn in _connections.Values)
             {
                 // Each connection is stopped independently so one failure does not leave the
                 // others open.
                 try { conn.Stop(); conn.Dispose(); } catch { }
             }
-            _servers.Clear();
+            _connections.Clear();
             // Drivers are reloaded so configuration changes take effect without restarting the
             // application.
             _drivers = DeviceDriver.LoadAll();
@@ -237,10 +237,10 @@ namespace VelroNo
             int started = 0;
             foreach (var driver in _drivers)
             {
-                if (_servers.ContainsKey(driver.Device)) continue;
+                if (_connections.ContainsKey(driver.Device)) continue;
                 var conn = CreateConnection(driver);
                 if (conn == null) continue;
-                _servers[driver.Device] = conn;
+                _connections[driver.Device] = conn;
                 started++;
             }
 
@@ -250,11 +250,11 @@ namespace VelroNo
 
         public static void Shutdown()
         {
-            foreach (var conn in _servers.Values)
+            foreach (var conn in _connections.Values)
             {
                 try { conn.Stop(); conn.Dispose(); } catch { }
             }
-            _servers.Clear();
+            _connections.Clear();
         }
     }
 }
