@@ -130,7 +130,7 @@ public partial class AutoResultWindow : Window
                     VisitId = visit.Id,
                     TestId = test.Id,
                     ResultValue = r.Value,
-                    IsAbnormal = r.Flag == "H" || r.Flag == "HH" ? 1 : (r.Flag == "L" || r.Flag == "LL" ? -1 : 0)
+                    IsAbnormal = r.Flag == "H" || r.Flag == "HH" ? AbnormalFlags.High : (r.Flag == "L" || r.Flag == "LL" ? AbnormalFlags.Low : AbnormalFlags.Normal)
                 });
             }
 
