@@ -46,8 +46,7 @@ namespace VelroNo
                 await System.Threading.Tasks.Task.Run(() =>
                 {
                     DbInitializer.Initialize();
-                    var us = new UserService();
-                    us.EnsureDefaultAdmin();
+                    new UserService().EnsureDefaultAdmin();
                     // نسخة احتياطية يومية تلقائية
                     try { BackupService.RunDailyBackup(); } catch { }
                 });

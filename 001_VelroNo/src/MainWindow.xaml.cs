@@ -283,7 +283,6 @@ public partial class MainWindow : Window
         string[] heavyPages = { "Blood", "Sfa", "History", "Urine", "Stool" };
         foreach (var key in heavyPages)
         {
-            var k = key;
             // Each page is built at ApplicationIdle priority so startup and input are served
             // first. The ContainsKey check skips a page the user already opened, so the cached
             // instance is not replaced.
@@ -291,7 +290,7 @@ public partial class MainWindow : Window
             {
                 // A failure here only loses the preload; NavigateTo builds the page again when it
                 // is opened.
-                try { if (!_pages.ContainsKey(k)) _pages[k] = CreatePage(k); }
+                try { if (!_pages.ContainsKey(key)) _pages[key] = CreatePage(key); }
                 catch { /* preloading failure is non-fatal */ }
             });
         }

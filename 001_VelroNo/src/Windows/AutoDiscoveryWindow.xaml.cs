@@ -78,7 +78,7 @@ public partial class AutoDiscoveryWindow : Window
             {
                 StatusText.Text = "لم يتم العثور على أجهزة طبية على هذه الشبكة";
                 EmptyState.Visibility = System.Windows.Visibility.Visible;
-                ((TextBlock)EmptyState.Children.OfType<TextBlock>().First())
+                EmptyState.Children.OfType<TextBlock>().First()
                     .Text = "لم يتم العثور على أجهزة";
                 Log("انتهى البحث — لا توجد أجهزة");
             }

@@ -136,14 +136,13 @@ namespace VelroNo.Windows
             Grid.SetColumn(delBtn, 2);
             row.Children.Add(delBtn);
 
-            var wrap = new Border
+            return new Border
             {
                 Child = row,
                 BorderBrush = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(238,244,251)),
                 BorderThickness = new Thickness(0,0,0,1)
             };
-            return wrap;
         }
 
         private void BtnEnter_Click(object sender, RoutedEventArgs e)
